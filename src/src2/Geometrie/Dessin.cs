@@ -1,0 +1,6 @@
+namespace IsoTuyauterie.Coeur;
+
+public enum StyleTrait
+{
+    Axe, Symbole, Fin, Hachure
+}

@@ -1,0 +1,6 @@
+namespace IsoTuyauterie.Coeur;
+
+public enum Alignement
+{
+    Gauche, GaucheMilieu, Centre
+}
