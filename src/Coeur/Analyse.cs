@@ -412,7 +412,7 @@ namespace IsoTuyauterie.Coeur
                         : pct <= Reglages.PenteMax ? Genre.Pente
                         : Genre.BiaisVertical;
             else
-                a.Genre = pct <= Reglages.PenteMax ? Genre.BiaisPlan : Genre.BiaisPlanPente;
+                a.Genre = pct <= Reglages.PenteMax ? Genre.BiaisPlan : Genre.Biais3D;
         }
 
         /// <summary>Tronçon dont la pente est supérieure au seuil (dessinée pleine).</summary>

@@ -34,15 +34,6 @@ namespace IsoTuyauterie.Coeur
         public string Message = "";
     }
 
-    public enum ModeLicence
-    {
-        Essai,
-        Directe,
-        AppStore,
-        Expiree,
-        NonConfiguree
-    }
-
     public static class RegleLicence
     {
         public const int EssaiJours = 3;

@@ -100,8 +100,8 @@ public class CommandeFeuilles : IExternalCommand
         FenetreGeneration fenFeuille = new(stockes,
             cartouches.Select(Feuilles.Nom).ToList(),
             feuillesExistantes.Select(x => x.SheetNumber + " - " + x.Name).ToList(), aTraiter[0].Nom, aTraiter.Count,
-            plusieurs: false, gabaritsNomenclature: Nomenclatures.Gabarits(doc).Select(x => x.Name).ToList(),
-            mode: "Feuilles des isos");
+            vue3D: false, gabarits: Nomenclatures.Gabarits(doc).Select(x => x.Name).ToList(),
+            titre: "Feuilles des isos");
         try { new System.Windows.Interop.WindowInteropHelper(fenFeuille).Owner = data.Application.MainWindowHandle; } catch { }
         fenFeuille.ShowDialog();
         if (!fenFeuille.Valide) return Result.Cancelled;

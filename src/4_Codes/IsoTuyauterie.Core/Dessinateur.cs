@@ -243,7 +243,7 @@ namespace IsoTuyauterie.Coeur
             foreach (Arete a in _an.Aretes)
             {
                 V2 pa = _pos[a.A], pb = _pos[a.B];
-                if (a.Genre != Genre.Axe)
+                if (a.Genre != Genre.Nul)
                 {
                     if ((pb - pa).Longueur < 0.5) continue;
                     V2 n = NormaleExterieure(pa, pb);

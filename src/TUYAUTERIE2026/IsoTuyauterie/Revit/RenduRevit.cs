@@ -151,7 +151,7 @@ internal class RenduRevit
             TextNoteOptions opts = new(TypeTexte(taille, t.Cadre, t.Rouge, t.Gras, t.Bleu).Id)
         {
             HorizontalAlignment = t.Alignement == Alignement.Centre ? HorizontalTextAlignment.Center : HorizontalTextAlignment.Left,
-            VerticalAlignment = t.Alignement == Alignement.Coin ? VerticalTextAlignment.Bottom : VerticalTextAlignment.Middle,
+            VerticalAlignment = t.Alignement == Alignement.Gauche ? VerticalTextAlignment.Bottom : VerticalTextAlignment.Middle,
             Rotation = t.Angle,
             KeepRotatedTextReadable = true,
         };
@@ -437,7 +437,7 @@ internal class RenduRevit
         TextNoteOptions opts = new(TypeTexte(taille, t.Cadre, t.Rouge, t.Gras, t.Bleu).Id)
         {
             HorizontalAlignment = t.Alignement == Alignement.Centre ? HorizontalTextAlignment.Center : HorizontalTextAlignment.Left,
-            VerticalAlignment = t.Alignement == Alignement.Coin ? VerticalTextAlignment.Bottom : VerticalTextAlignment.Middle,
+            VerticalAlignment = t.Alignement == Alignement.Gauche ? VerticalTextAlignment.Bottom : VerticalTextAlignment.Middle,
             Rotation = t.Angle,
             KeepRotatedTextReadable = true,
         };
