@@ -1,3 +1,4 @@
+using System.IO;
 using Autodesk.Revit.DB;
 
 namespace IsoTuyauterie.Revit;
@@ -11,11 +12,68 @@ internal static class FamillesIso
     public const string Axe = "ISO - Axe";
     public const string Id = "ISO - ID";
 
+    /// <summary>Gabarit de chaque famille : l'axe est à base de ligne, le repère est un point.</summary>
+    private static readonly (string Nom, string Gabarit)[] Familles =
+    {
+        (Axe, "Metric Generic Model line based.rft"),
+        (Id, "Metric Generic Model.rft"),
+    };
+
     /// <summary>Vrai pour une instance d'une famille de l'iso : pas une pièce de l'isométrie.</summary>
     public static bool EstAjoutIso(Element e) =>
         e is FamilyInstance fi && fi.Symbol != null && (fi.Symbol.FamilyName == Axe || fi.Symbol.FamilyName == Id);
 
+    /// <summary>Le type de la famille de l'iso chargé dans le projet, activé ; null s'il n'y est pas.</summary>
+    public static FamilySymbol Symbole(Document doc, string famille)
+    {
+        FamilySymbol s = new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
+            .FirstOrDefault(t => t.FamilyName == famille);
+        if (s != null && !s.IsActive) s.Activate();
+        return s;
+    }
+
     /// <summary>Charge « ISO - Axe » et « ISO - ID » s'il le faut ; une ligne par famille créée dans gerees.</summary>
-    public static void Assurer(Document doc, List<string> gerees) =>
-        throw new NotImplementedException("Iso3D and FamillesIso: the 3D isometric view, its update, and the iso axes kept in their own views");
+    /// <remarks>Hors de toute transaction : chaque famille manquante est créée dans un document de famille
+    /// (gabarit de modèle générique), avec sa sous-catégorie du même nom — celle que les autres vues masquent —,
+    /// enregistrée dans le dossier temporaire puis chargée dans le projet, dans sa propre transaction.</remarks>
+    public static void Assurer(Document doc, List<string> gerees)
+    {
+        var app = doc.Application;
+        foreach (var (nom, gabarit) in Familles)
+        {
+            if (new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().Any(t => t.FamilyName == nom)) continue;
+            try
+            {
+                string chemin = Path.Combine(Path.GetTempPath(), "IsoTuyauterie", nom + ".rfa");
+                Document famille = app.NewFamilyDocument(Path.Combine(app.FamilyTemplatePath, gabarit));
+                try
+                {
+                    using (var t = new Transaction(famille, nom))
+                    {
+                        t.Start();
+                        famille.Settings.Categories.NewSubcategory(famille.OwnerFamily.FamilyCategory, nom);
+                        t.Commit();
+                    }
+                    Directory.CreateDirectory(Path.GetDirectoryName(chemin));
+                    if (File.Exists(chemin)) File.Delete(chemin);
+                    famille.SaveAs(chemin);
+                }
+                finally { famille.Close(false); }
+
+                using (var t = new Transaction(doc, "Famille " + nom))
+                {
+                    t.Start();
+                    if (!doc.LoadFamily(chemin, out Family f) || f == null) throw new InvalidOperationException("chargement refusé");
+                    foreach (ElementId id in f.GetFamilySymbolIds())
+                        if (doc.GetElement(id) is FamilySymbol s && !s.IsActive) s.Activate();
+                    t.Commit();
+                }
+                gerees.Add($"Famille « {nom} » créée et chargée dans le projet.");
+            }
+            catch (Exception ex)
+            {
+                gerees.Add($"Famille « {nom} » non chargée : {ex.Message}");
+            }
+        }
+    }
 }

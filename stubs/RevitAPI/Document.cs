@@ -22,6 +22,7 @@ namespace Autodesk.Revit.DB
             Category Cat(BuiltInCategory b) => Settings.Categories[b];
             Ajouter(new ViewFamilyType { ViewFamily = ViewFamily.Drafting, NomFamille = "Drafting View", NomBrut = "Drafting View" });
             Ajouter(new ViewFamilyType { ViewFamily = ViewFamily.ThreeDimensional, NomFamille = "3D View", NomBrut = "3D View" });
+            Ajouter(new ViewFamilyType { ViewFamily = ViewFamily.FloorPlan, NomFamille = "Floor Plan", NomBrut = "Floor Plan" });
             Ajouter(new TextNoteType { Category = Cat(BuiltInCategory.OST_TextNotes), NomFamille = "Text", NomBrut = "2.5mm Arial" });
             Ajouter(new DimensionType { Category = Cat(BuiltInCategory.OST_Dimensions), StyleType = DimensionStyleType.Linear, NomFamille = "Linear Dimension Style", NomBrut = "Linear - 2.5mm Arial" });
             Ajouter(new DimensionType { Category = Cat(BuiltInCategory.OST_Dimensions), StyleType = DimensionStyleType.Angular, NomFamille = "Angular Dimension Style", NomBrut = "Angular - 2.5mm Arial" });

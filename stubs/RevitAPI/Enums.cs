@@ -40,7 +40,7 @@ public enum BuiltInParameter : long
     TEXT_BACKGROUND = -1005106,
 }
 
-public enum ViewFamily { ThreeDimensional, Drafting }
+public enum ViewFamily { ThreeDimensional, Drafting, FloorPlan }
 public enum GraphicsStyleType { Projection = 1 }
 public enum DimensionStyleType { Linear = 0, Angular = 1 }
 public enum LinePatternSegmentType { Dash = 0, Space = 1 }
