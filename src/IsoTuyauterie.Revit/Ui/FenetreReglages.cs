@@ -68,7 +68,7 @@ public class FenetreReglages : Window
                 MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
             var neuf = new Reglages();
             // recopie champ à champ (mêmes champs publics)
-            foreach (var f in typeof(Reglages).GetFields())
+            foreach (var f in typeof(Reglages).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public))
                 f.SetValue(_r, f.GetValue(neuf));
             Enregistre = true; // l'iso se régénérera avec les valeurs par défaut
             _r.Enregistrer();
