@@ -27,6 +27,7 @@ namespace Autodesk.Revit.DB
             Ajouter(new DimensionType { Category = Cat(BuiltInCategory.OST_Dimensions), StyleType = DimensionStyleType.Angular, NomFamille = "Angular Dimension Style", NomBrut = "Angular - 2.5mm Arial" });
             var plein = Ajouter(new FillPatternElement { NomBrut = "<Solid fill>", Motif = new FillPattern { IsSolidFill = true } });
             Ajouter(new FilledRegionType { Category = Cat(BuiltInCategory.OST_DetailComponents), NomFamille = "Filled region", NomBrut = "Solid Black", ForegroundPatternId = plein.Id });
+            GabaritTuyauterie();
             Application.Actif = this;
         }
 

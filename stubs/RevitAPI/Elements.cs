@@ -145,7 +145,18 @@ public partial class AssemblyInstance : Element
 {
     internal AssemblyInstance() { }
     internal List<ElementId> Membres = new();
-    public string AssemblyTypeName => Name;
+    // Le nom du type d'assemblage, unique dans le document.
+    public string AssemblyTypeName
+    {
+        get => Name;
+        set
+        {
+            Noms.Verifier(value);
+            if (Document != null && Document.Tous.OfType<AssemblyInstance>().Any(a => a != this && a.Name == value))
+                throw new ArgumentException($"The assembly name \"{value}\" is already in use.");
+            Name = value;
+        }
+    }
     public ICollection<ElementId> GetMemberIds() => Membres.Where(id => Document?.GetElement(id) != null).ToList();
 }
 

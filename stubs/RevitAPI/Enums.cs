@@ -38,6 +38,12 @@ public enum BuiltInParameter : long
     TEXT_WIDTH_SCALE = -1005104,
     TEXT_BOX_VISIBILITY = -1005105,
     TEXT_BACKGROUND = -1005106,
+    RBS_PIPE_DIAMETER_PARAM = -1140201, // piping: only distinct
+    RBS_PIPE_OUTER_DIAMETER = -1140202,
+    RBS_PIPE_INNER_DIAM_PARAM = -1140203,
+    RBS_PIPE_SEGMENT_PARAM = -1140204,
+    RBS_CALCULATED_SIZE = -1140205,
+    RBS_SYSTEM_NAME_PARAM = -1140206,
 }
 
 public enum ViewFamily { ThreeDimensional, Drafting }
