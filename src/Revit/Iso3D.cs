@@ -212,7 +212,7 @@ internal static class Iso3D
         bool vueAssemblage = vue.AssociatedAssemblyInstanceId == asm.Id;
         FamilySymbol famille = vueAssemblage ? FamillesIso.Symbole(doc, FamillesIso.Axe) : null;
         Level niveau = famille == null ? null
-            : new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(n => n.Elevation).FirstOrDefault();
+            : new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().FirstOrDefault();
         GraphicsStyle style = null;
         if (famille == null || niveau == null)
         {

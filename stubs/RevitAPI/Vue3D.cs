@@ -2,11 +2,6 @@
 // categories, plan views, sketch planes and model lines, assembly views and members, family documents and their loading.
 using Autodesk.Revit.DB.Structure;
 
-namespace Autodesk.Revit.DB.Structure
-{
-    public enum StructuralType { NonStructural = 0 }
-}
-
 namespace Autodesk.Revit.DB
 {
     // Plans de référence nommés d'une famille : Left / Right sont les bouts d'une famille à base de ligne.
@@ -159,6 +154,7 @@ namespace Autodesk.Revit.DB
             {
                 e.AssemblyInstanceId = Id;
                 Membres.Add(e.Id);
+                Document.Noter(() => { e.AssemblyInstanceId = ElementId.InvalidElementId; Membres.Remove(e.Id); });
             }
         }
     }
@@ -180,7 +176,6 @@ namespace Autodesk.Revit.DB
     {
         internal SketchPlane() { }
         internal Plane Plan;
-        public Plane GetPlane() => Plan;
         public static SketchPlane Create(Document document, Plane plane) =>
             document.Ajouter(new SketchPlane { Plan = plane ?? throw new ArgumentNullException(nameof(plane)) });
     }
@@ -189,7 +184,6 @@ namespace Autodesk.Revit.DB
     {
         internal ModelCurve() { }
         internal ElementId PlanId;
-        public SketchPlane SketchPlane => Document?.GetElement(PlanId) as SketchPlane;
         internal override bool DependDe(ElementId id) => base.DependDe(id) || PlanId == id;
     }
 
@@ -260,23 +254,13 @@ namespace Autodesk.Revit.Creation
         // Instance d'une famille à base de ligne, le long de la courbe.
         public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType structuralType)
         {
-            VerifierSymbole(symbol);
+            if (symbol == null || _doc.GetElement(symbol.Id) != symbol) throw new ArgumentException("The symbol is not in the document.");
+            if (!symbol.IsActive) throw new ArgumentException("The symbol is not active.");
             if (level == null || _doc.GetElement(level.Id) != level) throw new ArgumentException("The level is not in the document.");
             if (curve == null) throw new ArgumentNullException(nameof(curve));
             return _doc.Ajouter(new FamilyInstance { Category = symbol.Category, TypeId = symbol.Id, Courbe = curve, Position = curve.Bout(0) });
         }
 
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType)
-        {
-            VerifierSymbole(symbol);
-            return _doc.Ajouter(new FamilyInstance { Category = symbol.Category, TypeId = symbol.Id, Position = location ?? throw new ArgumentNullException(nameof(location)) });
-        }
-
-        void VerifierSymbole(FamilySymbol symbol)
-        {
-            if (symbol == null || _doc.GetElement(symbol.Id) != symbol) throw new ArgumentException("The symbol is not in the document.");
-            if (!symbol.IsActive) throw new ArgumentException("The symbol is not active.");
-        }
     }
 }
 
