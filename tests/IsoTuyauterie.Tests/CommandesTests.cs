@@ -85,6 +85,47 @@ public class CommandesTests
     }
 
     [Fact]
+    public void MettreAJourToutesLesIsosAppliqueLesNouveauxReglages()
+    {
+        var doc = new Document();
+        var vue = Iso3DTests.Generer(doc, Modele.Assemblage(doc), new());
+        var r = Reglages.Charger();
+        r.TailleTexte = 4;
+        r.Enregistrer();
+        try
+        {
+            // Ce que fait « Réglages » après sa fenêtre, case « Mettre à jour toutes les vues iso » cochée.
+            Assert.Contains("ISO 3D - A1 (mise à jour) : OK", MiseAJour.Executer(doc, Stockage.VuesIso(doc).ToList(), true));
+            var textes = new FilteredElementCollector(doc, vue.Id).OfType<TextNote>().ToList();
+            Assert.NotEmpty(textes);
+            Assert.All(textes, t => Assert.StartsWith("ISO 4.0 mm", doc.GetElement(t.GetTypeId()).Name));
+        }
+        finally { new Reglages().Enregistrer(); }
+    }
+
+    [Fact]
+    public void ExporterEcritLePdfEtLeDwgDeChaqueIsoACoteDuModele()
+    {
+        var doc = new Document();
+        string dossier = Directory.CreateTempSubdirectory("modele-").FullName;
+        doc.SaveAs(Path.Combine(dossier, "Usine.rvt"));
+        var ui = new UIDocument(doc);
+        var vft = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().ToList();
+        var level = new FilteredElementCollector(doc).OfClass(typeof(Level)).FirstElement().Id;
+        ui.ActiveView = ViewPlan.Create(doc, vft.First(v => v.ViewFamily == ViewFamily.FloorPlan).Id, level);
+
+        Assert.Equal(Result.Cancelled, Executer(new CommandeExporter(), doc));
+        Assert.StartsWith("Aucune vue « ISO - … »", TaskDialog.Shown[^1].MainInstruction);
+
+        Iso3DTests.Generer(doc, Modele.Assemblage(doc), new());
+        ViewDrafting.Create(doc, vft.First(v => v.ViewFamily == ViewFamily.Drafting).Id).Name = "ISO - A1";
+        Assert.Equal(Result.Succeeded, Executer(new CommandeExporter(), doc));
+        Assert.StartsWith("2 vue(s) exportée(s) en PDF et DWG", TaskDialog.Shown[^1].MainInstruction);
+        var fichiers = Directory.GetFiles(Path.Combine(dossier, "ISO")).Select(Path.GetFileName).Order();
+        Assert.Equal(new[] { "ISO - A1.dwg", "ISO - A1.pdf", "ISO 3D - A1.dwg", "ISO 3D - A1.pdf" }, fichiers);
+    }
+
+    [Fact]
     public void LesFeuillesSuiventLesModelesDesReglages()
     {
         var doc = new Document();

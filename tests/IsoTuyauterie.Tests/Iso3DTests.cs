@@ -10,7 +10,7 @@ namespace IsoTuyauterie.Tests;
 public class Iso3DTests
 {
     /// <summary>Comme « Iso 3D » : les familles de l'iso hors transaction, puis la vue dans sa transaction.</summary>
-    private static View3D Generer(Document doc, AssemblyInstance asm, List<string> alertes, int orientation = -1, string? nom = null)
+    internal static View3D Generer(Document doc, AssemblyInstance asm, List<string> alertes, int orientation = -1, string? nom = null)
     {
         var r = Reglages.Charger();
         if (r.VueAssemblage) FamillesIso.Assurer(doc, alertes);
