@@ -29,7 +29,8 @@ public static class Maths
         return (c0 * b.X + c1 * b.Y + c2 * b.Z) / det;
     }
 
-    private static V3 Vectoriel(V3 a, V3 b) =>
+    /// <summary>Produit vectoriel a × b.</summary>
+    public static V3 Vectoriel(V3 a, V3 b) =>
         new(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
 
     /// <summary>

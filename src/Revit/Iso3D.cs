@@ -32,18 +32,12 @@ internal static class Iso3D
     public static int DernierQuadrant;
 
     /// <summary>Le nom s'il est libre, sinon « nom (2) », « nom (3) »…</summary>
-    public static string NomVueLibre(Document doc, string nom)
-    {
-        var pris = new HashSet<string>(new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().Select(v => v.Name));
-        if (!pris.Contains(nom)) return nom;
-        for (int i = 2; ; i++)
-            if (!pris.Contains($"{nom} ({i})")) return $"{nom} ({i})";
-    }
+    public static string NomVueLibre(Document doc, string nom) => Nomenclatures.NomLibre(doc, nom);
 
     /// <summary>Repère de la vue : direction du regard, haut et droite de l'écran.</summary>
     private readonly record struct Repere(V3 Avant, V3 Haut)
     {
-        public V3 Droite => new(Avant.Y * Haut.Z - Avant.Z * Haut.Y, Avant.Z * Haut.X - Avant.X * Haut.Z, Avant.X * Haut.Y - Avant.Y * Haut.X);
+        public V3 Droite => Maths.Vectoriel(Avant, Haut);
 
         /// <summary>Le quadrant le plus proche de la direction du regard.</summary>
         public int Quadrant => ((int)Math.Round((Math.PI / 4 - Math.Atan2(Avant.Y, Avant.X)) / (Math.PI / 2)) % 4 + 4) % 4;
@@ -124,8 +118,8 @@ internal static class Iso3D
 
         // 5. Axes, cotes, textes, soudures : tout ce qui est créé est noté pour la prochaine mise à jour.
         var crees = new List<ElementId>();
-        var axes = Axes(doc, asm, vue, reglages, dessin, crees, alertes);
         var rendu = new RenduRevit(doc, reglages);
+        var axes = Axes(doc, asm, vue, reglages, rendu, dessin, crees, alertes);
         int replis = 0;
         foreach (Cote c in dessin.Cotes)
         {
@@ -206,7 +200,7 @@ internal static class Iso3D
     /// sinon ligne de modèle du style des axes ; en tirets rouges dans la vue.
     /// </summary>
     private static List<(V3 De, V3 Vers, Element Axe)> Axes(Document doc, AssemblyInstance asm, View3D vue, Reglages r,
-                                                           Dessin dessin, List<ElementId> crees, List<string> alertes)
+                                                           RenduRevit rendu, Dessin dessin, List<ElementId> crees, List<string> alertes)
     {
         var axes = new List<(V3, V3, Element)>();
         bool vueAssemblage = vue.AssociatedAssemblyInstanceId == asm.Id;
@@ -217,7 +211,7 @@ internal static class Iso3D
         if (famille == null || niveau == null)
         {
             if (vueAssemblage) alertes.Add($"Famille « {FamillesIso.Axe} » ou niveau absent : axes en lignes de modèle, hors de la vue d'assemblage.");
-            style = StyleAxes(doc, r);
+            style = rendu.Style(StyleAxe, 1, Couleurs.De(r.CouleurAxes), RenduRevit.MotifTirets(doc));
         }
         OverrideGraphicSettings tirets = null;
         try { tirets = new OverrideGraphicSettings().SetProjectionLineColor(Couleurs.De(r.CouleurAxes)).SetProjectionLinePatternId(RenduRevit.MotifTirets(doc)); }
@@ -251,21 +245,6 @@ internal static class Iso3D
             try { asm.AddMemberIds(axes.Select(x => x.Item3.Id).ToList()); }
             catch (Exception ex) { alertes.Add("Axes non ajoutés à l'assemblage : " + ex.Message); }
         return axes;
-    }
-
-    /// <summary>Style de ligne « ISO - Axe (tirets rouges) » : tirets, couleur des axes.</summary>
-    private static GraphicsStyle StyleAxes(Document doc, Reglages r)
-    {
-        Category lignes = doc.Settings.Categories[BuiltInCategory.OST_Lines];
-        Category sous = lignes.SubCategories.Contains(StyleAxe) ? lignes.SubCategories[StyleAxe] : null;
-        if (sous == null)
-        {
-            sous = doc.Settings.Categories.NewSubcategory(lignes, StyleAxe);
-            sous.SetLineWeight(1, GraphicsStyleType.Projection);
-            sous.SetLinePatternId(RenduRevit.MotifTirets(doc), GraphicsStyleType.Projection);
-        }
-        if (!Couleurs.Egales(sous.LineColor, Couleurs.De(r.CouleurAxes))) sous.LineColor = Couleurs.De(r.CouleurAxes);
-        return sous.GetGraphicsStyle(GraphicsStyleType.Projection);
     }
 
     /// <summary>

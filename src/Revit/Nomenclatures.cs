@@ -507,7 +507,7 @@ internal static class Nomenclatures
         return champ;
     }
 
-    private static string NomLibre(Document doc, string nom)
+    internal static string NomLibre(Document doc, string nom)
     {
         var existants = new HashSet<string>(
             new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().Select(v => v.Name));

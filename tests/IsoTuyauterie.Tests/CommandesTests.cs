@@ -13,7 +13,7 @@ namespace IsoTuyauterie.Tests;
 /// <summary>Démarrage, soudures, licence, réglages et feuilles, par le code des commandes.</summary>
 public class CommandesTests
 {
-    private static Result Executer(IExternalCommand commande, Document doc)
+    internal static Result Executer(IExternalCommand commande, Document doc)
     {
         string message = "";
         return commande.Execute(new ExternalCommandData(new UIApplication(doc.Application)), ref message, new ElementSet());

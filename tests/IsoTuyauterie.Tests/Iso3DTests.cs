@@ -21,12 +21,6 @@ public class Iso3DTests
         return vue;
     }
 
-    private static Result Executer(IExternalCommand commande, Document doc)
-    {
-        string message = "";
-        return commande.Execute(new ExternalCommandData(new UIApplication(doc.Application)), ref message, new ElementSet());
-    }
-
     /// <summary>La sous-catégorie des axes de l'iso (famille « ISO - Axe » : réglage VueAssemblage par défaut).</summary>
     private static Category Axes(Document doc) => doc.Settings.Categories[BuiltInCategory.OST_GenericModel].SubCategories[FamillesIso.Axe];
 
@@ -106,7 +100,7 @@ public class Iso3DTests
         new UIDocument(doc).ActiveView = plan;
 
         TaskDialog.Answers.Enqueue((TaskDialogResult)1002);
-        Assert.Equal(Result.Succeeded, Executer(new CommandeRemettreEnPlace(), doc));
+        Assert.Equal(Result.Succeeded, CommandesTests.Executer(new CommandeRemettreEnPlace(), doc));
         Assert.Null(doc.GetElement(egare.Id));
         Assert.True(plan.GetCategoryHidden(Axes(doc).Id));
         Assert.NotEmpty(Iso3D.AnnotationsIso(doc, vue));

@@ -183,7 +183,7 @@ internal class RenduRevit
     }
 
     // Sous-catégorie de lignes (poids, motif, couleur) et son style graphique de projection.
-    private GraphicsStyle Style(string nom, int poids, Color couleur, ElementId motif = null)
+    internal GraphicsStyle Style(string nom, int poids, Color couleur, ElementId motif = null)
     {
         Category cat = _doc.Settings.Categories[BuiltInCategory.OST_Lines];
         Category sous;
