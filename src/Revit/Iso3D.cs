@@ -60,6 +60,7 @@ internal static class Iso3D
                                  List<string> alertes, int orientation, string nom)
     {
         Reseau reseau = Extraction.Lire(doc, asm, alertes);
+        string signature = reseau.Signature(); // l'assemblage tel que lu, avant que l'analyse ne joigne ses connecteurs
         Analyse analyse = Analyse.Construire(reseau, reglages);
         DonneesIso ancienne = existante == null ? null : Stockage.Lire(existante);
         var points = analyse.Noeuds.Select(n => n.PointModele).ToList();
@@ -149,7 +150,7 @@ internal static class Iso3D
         var nomenclatures = Nomenclatures.Creer(doc, asm, parametres, ancienne?.Nomenclatures, alertes, reglages, reglages.Soudures);
         Stockage.Ecrire(vue, new DonneesIso
         {
-            Assemblage = asm.Id, Signature = reseau.Signature(), Annotations = crees, Nomenclatures = nomenclatures,
+            Assemblage = asm.Id, Signature = signature, Annotations = crees, Nomenclatures = nomenclatures,
         });
 
         // 7. Ses axes restent dans sa vue.

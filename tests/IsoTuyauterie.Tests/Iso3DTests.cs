@@ -59,11 +59,12 @@ public class Iso3DTests
         Assert.All(Annotations(doc, seconde).Where(FamillesIso.EstAjoutIso), a => Assert.True(a.IsHidden(vue)));
     }
 
+    /// <summary>La vanne posée face à face, sans ConnectTo : l'analyse joint ses connecteurs, la signature gardée est celle lue.</summary>
     [Fact]
     public void LaMiseAJourSuitLAssemblage()
     {
         var doc = new Document();
-        var asm = Modele.Assemblage(doc, out var pieces);
+        var asm = Modele.Assemblage(doc, out var pieces, raccorder: false);
         var vue = Generer(doc, asm, new());
         Assert.False(Iso3D.AChange(doc, vue, out var lu));
         Assert.Equal(asm.Id, lu!.Id);

@@ -45,8 +45,9 @@ internal static class Modele
     /// T1 (0,0)→(1000,0), coude, T2 (1100,100)→(1100,900), té ; sur le fil du té, T3 (1100,1100)→(1100,1700),
     /// réduction, T5 DN50 (1100,1800)→(1100,2300) ; sur sa branche, T4 (1200,1000)→(1600,1000), vanne de
     /// 1600 à 1800. Hors de l'assemblage, le tube Exterieur (1800,1000)→(2500,1000) est branché sur la vanne.
+    /// Avec raccorder à faux, la vanne est posée face à face entre T4 et Exterieur, sans ConnectTo.
     /// </summary>
-    public static AssemblyInstance Assemblage(Document doc, out Pieces pieces, string nom = "A1")
+    public static AssemblyInstance Assemblage(Document doc, out Pieces pieces, string nom = "A1", bool raccorder = true)
     {
         var t1 = Tube(doc, P(0, 0), P(1000, 0), 100);
         var t2 = Tube(doc, P(1100, 100), P(1100, 900), 100);
@@ -57,9 +58,12 @@ internal static class Modele
         var te = doc.Create.NewTeeFitting(Bout(t2, 1), Bout(t3, 0), Bout(t4, 0));
         var reduction = doc.Create.NewTransitionFitting(Bout(t3, 1), Bout(t5, 0));
         var vanne = doc.Create.NewFamilyInstance(P(1700, 1000), Vanne(doc), StructuralType.NonStructural);
-        Bout(vanne, 1).ConnectTo(Bout(t4, 1));
         var exterieur = Tube(doc, P(1800, 1000), P(2500, 1000), 100);
-        Bout(vanne, 2).ConnectTo(Bout(exterieur, 0));
+        if (raccorder)
+        {
+            Bout(vanne, 1).ConnectTo(Bout(t4, 1));
+            Bout(vanne, 2).ConnectTo(Bout(exterieur, 0));
+        }
 
         var membres = new Element[] { t1, coude, t2, te, t3, reduction, t5, t4, vanne };
         var asm = AssemblyInstance.Create(doc, membres.Select(e => e.Id).ToList(), new ElementId(BuiltInCategory.OST_PipeCurves));
