@@ -34,7 +34,7 @@ internal static class FamillesIso
 
     /// <summary>Charge « ISO - Axe » et « ISO - ID » s'il le faut ; une ligne par famille créée dans gerees.</summary>
     /// <remarks>Hors de toute transaction : chaque famille manquante est créée dans un document de famille
-    /// (gabarit de modèle générique), avec sa sous-catégorie du même nom — celle que les autres vues masquent —,
+    /// (gabarit de modèle générique), avec sa sous-catégorie du même nom — celle que les autres vues masquent — et, pour l'axe, son segment,
     /// enregistrée dans le dossier temporaire puis chargée dans le projet, dans sa propre transaction.</remarks>
     public static void Assurer(Document doc, List<string> gerees)
     {
@@ -51,7 +51,8 @@ internal static class FamillesIso
                     using (var t = new Transaction(famille, nom))
                     {
                         t.Start();
-                        famille.Settings.Categories.NewSubcategory(famille.OwnerFamily.FamilyCategory, nom);
+                        Category sous = famille.Settings.Categories.NewSubcategory(famille.OwnerFamily.FamilyCategory, nom);
+                        if (nom == Axe) Segment(famille, sous);
                         t.Commit();
                     }
                     Directory.CreateDirectory(Path.GetDirectoryName(chemin));
@@ -75,5 +76,25 @@ internal static class FamillesIso
                 gerees.Add($"Famille « {nom} » non chargée : {ex.Message}");
             }
         }
+    }
+
+    /// <summary>
+    /// Le segment d'axe : une ligne de modèle sur la sous-catégorie, d'un plan de bout du gabarit à base de ligne
+    /// à l'autre (ses références Left et Right), chaque bout aligné et verrouillé sur son plan pour que la ligne
+    /// suive la longueur donnée à chaque instance.
+    /// </summary>
+    private static void Segment(Document famille, Category sous)
+    {
+        List<ReferencePlane> plans = new FilteredElementCollector(famille).OfClass(typeof(ReferencePlane)).Cast<ReferencePlane>()
+            .Where(p => Math.Abs(p.GetPlane().Normal.X) > 0.99).OrderBy(p => p.GetPlane().Origin.X).ToList();
+        ReferencePlane gauche = plans[0], droite = plans[^1];
+        XYZ debut = new(gauche.GetPlane().Origin.X, 0, 0), fin = new(droite.GetPlane().Origin.X, 0, 0);
+        ModelCurve ligne = famille.FamilyCreate.NewModelCurve(Line.CreateBound(debut, fin),
+            SketchPlane.Create(famille, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, debut)));
+        ligne.Subcategory = sous.GetGraphicsStyle(GraphicsStyleType.Projection);
+        // NewAlignment : un alignement verrouillé, dans le plan du niveau de référence.
+        View vue = new FilteredElementCollector(famille).OfClass(typeof(ViewPlan)).Cast<View>().First();
+        famille.FamilyCreate.NewAlignment(vue, gauche.GetReference(), ligne.GeometryCurve.GetEndPointReference(0));
+        famille.FamilyCreate.NewAlignment(vue, droite.GetReference(), ligne.GeometryCurve.GetEndPointReference(1));
     }
 }

@@ -101,6 +101,7 @@ public partial class Dimension : Element
         }
     }
     public string ValueOverride { get; set; } = "";
+    public ReferenceArray References { get { var r = new ReferenceArray(); r.Liste.AddRange(Refs); return r; } }
     internal override BoundingBoxXYZ Boite() => Ligne?.Boite();
     internal override void Transformer(Func<XYZ, XYZ> point, Func<XYZ, XYZ> vecteur) => Ligne = Ligne.Transformee(point, vecteur);
 

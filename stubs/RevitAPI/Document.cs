@@ -292,10 +292,9 @@ namespace Autodesk.Revit.Creation
 {
     using Autodesk.Revit.DB;
 
-    public partial class Document
+    public partial class Document : ItemFactoryBase
     {
-        readonly DB.Document _doc;
-        internal Document(DB.Document doc) { _doc = doc; }
+        internal Document(DB.Document doc) : base(doc) { }
 
         public DetailCurve NewDetailCurve(View view, Curve geometryCurve)
         {

@@ -113,9 +113,10 @@ public partial class Reference
     public Reference(Element element) { Cible = (element ?? throw new ArgumentNullException(nameof(element))).Id; }
 }
 
-public partial class ReferenceArray
+public partial class ReferenceArray : System.Collections.IEnumerable
 {
     internal readonly List<Reference> Liste = new();
     public ReferenceArray() { }
     public void Append(Reference reference) => Liste.Add(reference);
+    public System.Collections.IEnumerator GetEnumerator() => Liste.GetEnumerator();
 }

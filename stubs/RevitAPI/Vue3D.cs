@@ -183,6 +183,7 @@ namespace Autodesk.Revit.DB
     public partial class ModelCurve : CurveElement
     {
         internal ModelCurve() { }
+        public GraphicsStyle Subcategory { get; set; } // dans un document de famille : la sous-catégorie de la ligne
         internal ElementId PlanId;
         internal override bool DependDe(ElementId id) => base.DependDe(id) || PlanId == id;
     }
@@ -197,9 +198,19 @@ namespace Autodesk.Revit.DB
                 : new List<Reference>();
     }
 
+    // Plan de référence d'un document de famille.
+    public partial class ReferencePlane : Element
+    {
+        internal ReferencePlane() { }
+        internal Plane Plan;
+        public Plane GetPlane() => Plan;
+        public Reference GetReference() => new(this);
+    }
+
     public partial class Family : Element
     {
         internal Family() { }
+        internal Document Source; // le document de famille chargé
         public Category FamilyCategory { get; set; }
         public ISet<ElementId> GetFamilySymbolIds() =>
             Document.Tous.OfType<FamilySymbol>().Where(s => s.FamilyName == Name && s.Category == FamilyCategory).Select(s => s.Id).ToHashSet();
@@ -209,6 +220,11 @@ namespace Autodesk.Revit.DB
     {
         public bool IsFamilyDocument => OwnerFamily != null;
         public Family OwnerFamily { get; internal set; }
+        public Autodesk.Revit.Creation.FamilyItemFactory FamilyCreate => OwnerFamily == null ? null : new(this);
+
+        // La famille chargée, telle qu'enregistrée : son document de famille.
+        public Document EditFamily(Family loadedFamily) =>
+            (loadedFamily ?? throw new ArgumentNullException(nameof(loadedFamily))).Source ?? throw new ArgumentException("The family cannot be edited.");
 
         public bool Close(bool saveModified)
         {
@@ -229,7 +245,7 @@ namespace Autodesk.Revit.DB
             var cat = Settings.Categories[source.OwnerFamily.FamilyCategory.BuiltInCategory];
             foreach (var sous in source.OwnerFamily.FamilyCategory.SubCategories.Carte.Values.Where(s => !cat.SubCategories.Contains(s.Name)))
                 Settings.Categories.NewSubcategory(cat, sous.Name).LineColor = sous.LineColor;
-            family = Ajouter(new Family { NomBrut = nom, FamilyCategory = cat });
+            family = Ajouter(new Family { NomBrut = nom, FamilyCategory = cat, Source = source });
             Ajouter(new FamilySymbol { NomFamille = nom, NomBrut = nom, Category = cat });
             return true;
         }
@@ -240,8 +256,11 @@ namespace Autodesk.Revit.Creation
 {
     using Autodesk.Revit.DB;
 
-    public partial class Document
+    public abstract partial class ItemFactoryBase
     {
+        internal readonly DB.Document _doc;
+        internal ItemFactoryBase(DB.Document doc) { _doc = doc; }
+
         public ModelCurve NewModelCurve(Curve geometryCurve, SketchPlane sketchPlane)
         {
             if (geometryCurve == null || sketchPlane == null || _doc.GetElement(sketchPlane.Id) != sketchPlane) throw new ArgumentException("Invalid curve or sketch plane.");
@@ -250,6 +269,27 @@ namespace Autodesk.Revit.Creation
                 throw new ArgumentException("Curve must be in the plane.");
             return _doc.Ajouter(new ModelCurve { Category = _doc.Settings.Categories[BuiltInCategory.OST_Lines], Courbe = geometryCurve, PlanId = sketchPlane.Id });
         }
+
+        // Un alignement verrouillé entre un plan de référence et un bout de ligne qui s'y trouve.
+        public Dimension NewAlignment(View view, Reference reference1, Reference reference2)
+        {
+            var refs = Dimension.Verifier(_doc, view, new[] { reference1, reference2 });
+            var plan = refs.Select(r => _doc.GetElement(r)).OfType<ReferencePlane>().FirstOrDefault()?.Plan;
+            var bout = refs.FirstOrDefault(r => r.Extremite >= 0 && _doc.GetElement(r) is CurveElement);
+            if (plan == null || bout == null
+                || Math.Abs((((CurveElement)_doc.GetElement(bout)).Courbe.Bout(bout.Extremite) - plan.Origin).Scalaire(plan.Normal)) > ApplicationServices.Application.Tolerance)
+                throw new ArgumentException("The references are not aligned.");
+            return _doc.Ajouter(new Dimension { Category = _doc.Settings.Categories[BuiltInCategory.OST_Dimensions], OwnerViewId = view.Id, Refs = refs });
+        }
+    }
+
+    public partial class FamilyItemFactory : ItemFactoryBase
+    {
+        internal FamilyItemFactory(DB.Document doc) : base(doc) { }
+    }
+
+    public partial class Document
+    {
 
         // Instance d'une famille à base de ligne, le long de la courbe.
         public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType structuralType)
@@ -272,7 +312,8 @@ namespace Autodesk.Revit.ApplicationServices
     {
         internal readonly List<Document> Familles = new(); // documents de famille ouverts pendant la session
 
-        // Stand-in only: no template is read; every family document starts as an empty generic model.
+        // Stand-in only: no template is read; every family document starts as an empty generic model with its
+        // « Ref. Level » plan, and the end reference planes of a line-based one.
         public string FamilyTemplatePath => Path.Combine(Path.GetTempPath(), "Family Templates");
 
         public Document NewFamilyDocument(string templateFileName)
@@ -283,6 +324,12 @@ namespace Autodesk.Revit.ApplicationServices
             var d = new Document("Family" + (Familles.Count + 1), this);
             Actif = actif; // un document de famille créé ainsi ne devient pas le document actif
             d.OwnerFamily = d.Ajouter(new Family { FamilyCategory = d.Settings.Categories[BuiltInCategory.OST_GenericModel] });
+            var plan = d.Tous.OfType<ViewFamilyType>().First(t => t.ViewFamily == ViewFamily.FloorPlan);
+            d.Ajouter(new ViewPlan { Category = d.Settings.Categories[BuiltInCategory.OST_Views], TypeId = plan.Id, NomBrut = "Ref. Level" });
+            // Un gabarit à base de ligne : ses deux plans de bout, à 0 et à sa longueur par défaut (1000 mm).
+            if (templateFileName.Contains("line based", StringComparison.OrdinalIgnoreCase))
+                foreach (var x in new[] { 0, 1000 / 304.8 })
+                    d.Ajouter(new ReferencePlane { Plan = Plane.CreateByNormalAndOrigin(XYZ.BasisX, new XYZ(x, 0, 0)) });
             Familles.Add(d);
             return d;
         }

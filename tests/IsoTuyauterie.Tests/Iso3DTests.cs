@@ -59,6 +59,22 @@ public class Iso3DTests
         Assert.All(Annotations(doc, seconde).Where(FamillesIso.EstAjoutIso), a => Assert.True(a.IsHidden(vue)));
     }
 
+    [Fact]
+    public void LaFamilleDeLAxeTientSonSegment()
+    {
+        var doc = new Document();
+        FamillesIso.Assurer(doc, new());
+        var famille = new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>().Single(f => f.Name == FamillesIso.Axe);
+        var fam = doc.EditFamily(famille);
+        var ligne = Assert.Single(new FilteredElementCollector(fam).OfClass(typeof(ModelCurve)).Cast<ModelCurve>());
+        Assert.Equal(FamillesIso.Axe, ligne.Subcategory.Name);
+        var plans = new FilteredElementCollector(fam).OfClass(typeof(ReferencePlane)).Select(p => p.Id.Value).ToList();
+        var alignes = new FilteredElementCollector(fam).OfClass(typeof(Dimension)).Cast<Dimension>()
+            .Select(d => d.References.Cast<Reference>().Select(fam.GetElement).ToList()).ToList();
+        Assert.All(alignes, a => Assert.Contains(ligne, a));
+        Assert.Equal(plans.Order(), alignes.SelectMany(a => a.OfType<ReferencePlane>()).Select(p => p.Id.Value).Order());
+    }
+
     /// <summary>La vanne posée face à face, sans ConnectTo : l'analyse joint ses connecteurs, la signature gardée est celle lue.</summary>
     [Fact]
     public void LaMiseAJourSuitLAssemblage()
