@@ -37,6 +37,5 @@ public struct V2
     public static V2 operator -(V2 a, V2 b) => new(a.X - b.X, a.Y - b.Y);
     public static V2 operator -(V2 a) => new(-a.X, -a.Y);
     public static V2 operator *(V2 a, double k) => new(a.X * k, a.Y * k);
-    public static V2 operator *(double k, V2 a) => a * k;
     public static V2 operator /(V2 a, double k) => new(a.X / k, a.Y / k);
 }

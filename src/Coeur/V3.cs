@@ -44,9 +44,7 @@ public struct V3
 
     public static V3 operator +(V3 a, V3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static V3 operator -(V3 a, V3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-    public static V3 operator -(V3 a) => new(-a.X, -a.Y, -a.Z);
     public static V3 operator *(V3 a, double k) => new(a.X * k, a.Y * k, a.Z * k);
-    public static V3 operator *(double k, V3 a) => a * k;
     public static V3 operator /(V3 a, double k) => new(a.X / k, a.Y / k, a.Z / k);
 
     public override string ToString() =>

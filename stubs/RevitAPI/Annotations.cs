@@ -44,7 +44,7 @@ public partial class GroupType : ElementType
 public partial class TextNoteOptions
 {
     public TextNoteOptions(ElementId typeId) { TypeId = typeId; }
-    public ElementId TypeId { get; set; }
+    internal ElementId TypeId { get; set; }
     public HorizontalTextAlignment HorizontalAlignment { get; set; }
     public VerticalTextAlignment VerticalAlignment { get; set; }
     public double Rotation { get; set; }

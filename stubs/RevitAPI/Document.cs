@@ -173,7 +173,7 @@ namespace Autodesk.Revit.DB
         Color _couleur = new(0, 0, 0);
 
         public ElementId Id { get; internal set; }
-        public string Name { get; internal set; }
+        internal string Name { get; set; }
         public BuiltInCategory BuiltInCategory { get; internal set; } = BuiltInCategory.INVALID;
         public bool AllowsBoundParameters { get; internal set; }
         public CategoryNameMap SubCategories { get; } = new();
@@ -260,8 +260,6 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector OfClass(Type type) { _filtres.Add(type.IsInstanceOfType); return this; }
         public FilteredElementCollector OfCategory(BuiltInCategory category) { _filtres.Add(e => e.Category != null && e.Category.BuiltInCategory == category); return this; }
         public Element FirstElement() => this.FirstOrDefault();
-        public IList<Element> ToElements() => this.ToList();
-        public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
 
         public IEnumerator<Element> GetEnumerator() =>
             _doc.Tous.Where(e => (_vue == null || e.OwnerViewId == _vue) && _filtres.All(f => f(e))).ToList().GetEnumerator();

@@ -53,12 +53,12 @@ public enum LinePatternSegmentType { Dash = 0, Space = 1 }
 public enum HorizontalTextAlignment { Left, Center }
 public enum VerticalTextAlignment { Middle, Bottom }
 public enum ScheduleFieldType { Instance = 0, Count = 2 }
-public enum ScheduleFieldDisplayType { Standard = 0, Totals = 1 }
+public enum ScheduleFieldDisplayType { Totals = 1 }
 public enum ScheduleFilterType { HasValue }
-public enum ScheduleSortOrder { Ascending = 0, Descending = 1 }
+public enum ScheduleSortOrder { Ascending = 0 }
 public enum ExportPaperFormat { Default, ISO_A3_420x297mm }
 public enum ZoomType { FitToPage = 0, Zoom = 1 }
 public enum PageOrientationType { Landscape = 1 }
 public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3 }
 public enum ChangePriority { Views }
-public enum UnitSystem { Imperial = 0, Metric = 1 }
+public enum UnitSystem { Metric = 1 }

@@ -1,6 +1,4 @@
 // Stand-in for the Revit API (RevitAPI.dll): parameters, shared-parameter files, definitions and bindings.
-using System.Globalization;
-
 namespace Autodesk.Revit.DB;
 
 public partial class Parameter
@@ -15,16 +13,13 @@ public partial class Parameter
     public bool Set(ElementId value) { _valeur = value; return true; }
     public string AsString() => _valeur as string;
     public double AsDouble() => _valeur switch { double d => d, int i => i, _ => 0 };
-    public int AsInteger() => _valeur is int i ? i : 0;
-    public ElementId AsElementId() => _valeur as ElementId ?? ElementId.InvalidElementId;
-    public string AsValueString() => _valeur is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : _valeur?.ToString();
+    internal ElementId AsElementId() => _valeur as ElementId ?? ElementId.InvalidElementId;
     internal Parameter Copie() => new() { _valeur = _valeur };
 }
 
 public partial class ForgeTypeId
 {
-    internal ForgeTypeId(string typeId) { TypeId = typeId; }
-    public string TypeId { get; }
+    internal ForgeTypeId(string typeId) { }
 }
 
 public static partial class SpecTypeId
@@ -38,7 +33,7 @@ public static partial class SpecTypeId
 public abstract partial class Definition
 {
     internal Definition() { }
-    public string Name { get; internal set; }
+    internal string Name { get; set; }
 }
 
 public partial class ExternalDefinition : Definition
@@ -120,8 +115,7 @@ public abstract partial class ElementBinding : Binding
 
 public partial class InstanceBinding : ElementBinding
 {
-    public InstanceBinding() { }
-    public InstanceBinding(CategorySet categorySet) { Categories = categorySet ?? new CategorySet(); }
+    internal InstanceBinding(CategorySet categorySet) { Categories = categorySet ?? new CategorySet(); }
 }
 
 // Liaisons des paramètres partagés du document, par GUID ; lier une définition externe crée son SharedParameterElement.

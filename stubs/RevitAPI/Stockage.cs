@@ -8,8 +8,8 @@ public partial class Schema
     static readonly Dictionary<Guid, Schema> Registre = new();
     internal Schema() { }
     internal readonly Dictionary<string, (Type Type, bool Tableau)> Champs = new();
-    public Guid GUID { get; internal set; }
-    public string SchemaName { get; internal set; }
+    internal Guid GUID { get; set; }
+    internal string SchemaName { get; set; }
 
     public static Schema Lookup(Guid guid) { lock (Registre) return Registre.TryGetValue(guid, out var s) ? s : null; }
 
@@ -54,9 +54,9 @@ public partial class FieldBuilder
 public partial class Entity
 {
     readonly Dictionary<string, object> _valeurs = new();
-    public Entity() { }
+    internal Entity() { }
     public Entity(Schema schema) { Schema = schema ?? throw new ArgumentNullException(nameof(schema)); }
-    public Schema Schema { get; private set; }
+    internal Schema Schema { get; private set; }
     public bool IsValid() => Schema != null;
 
     public FieldType Get<FieldType>(string fieldName)

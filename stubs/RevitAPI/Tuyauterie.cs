@@ -11,14 +11,13 @@ namespace Autodesk.Revit.DB.Structure
 
 namespace Autodesk.Revit.DB
 {
-    public enum Domain { DomainUndefined = 0, DomainPiping = 3 }
-    public enum ConnectorType { Invalid = 0, End = 1, Curve = 2, Physical = 3, Logical = 4 } // Physical = End | Curve, as in Revit
+    public enum Domain { DomainPiping = 3 }
+    public enum ConnectorType { End = 1, Physical = 3 } // Physical = End | Curve, as in Revit
     public enum PartType { Undefined, Elbow, Tee, Transition, ValveNormal } // the add-in reads the names
 
     public partial class Transform
     {
         internal Transform() { }
-        public XYZ Origin { get; internal set; }
         public XYZ BasisZ { get; internal set; }
     }
 
@@ -37,10 +36,10 @@ namespace Autodesk.Revit.DB
         public Domain Domain => Domain.DomainPiping;
         public ConnectorType ConnectorType => ConnectorType.End;
         public XYZ Origin => Proprio is MEPCurve m ? (Id == 0 ? m.Debut : m.Fin) : ((FamilyInstance)Proprio).VersModele(Local, true);
-        public Transform CoordinateSystem => new() { Origin = Origin, BasisZ = Sortie() }; // Z : la direction sortante
+        public Transform CoordinateSystem => new() { BasisZ = Sortie() }; // Z : la direction sortante
         public double Radius => Proprio is MEPCurve m ? m.Diameter / 2 : Rayon;
         public ConnectorSet AllRefs => new(Liens);
-        public bool IsConnected => Liens.Count > 0;
+        internal bool IsConnected => Liens.Count > 0;
 
         // Branche les deux côtés ; un côté sans système prend celui de l'autre.
         public void ConnectTo(Connector connector)
@@ -145,9 +144,9 @@ namespace Autodesk.Revit.DB
         {
             NominalDiameter = nominalDiameter; InnerDiameter = innerDiameter; OuterDiameter = outerDiameter;
         }
-        public double NominalDiameter { get; }
-        public double InnerDiameter { get; }
-        public double OuterDiameter { get; }
+        internal double NominalDiameter { get; }
+        internal double InnerDiameter { get; }
+        internal double OuterDiameter { get; }
     }
 
     public partial class Segment : Element
@@ -155,7 +154,7 @@ namespace Autodesk.Revit.DB
         internal Segment() { }
         internal List<MEPSize> Tailles = new();
         public ElementId MaterialId { get; internal set; }
-        public ICollection<MEPSize> GetSizes() => Tailles.ToList();
+        internal ICollection<MEPSize> GetSizes() => Tailles.ToList();
     }
 
     public partial class FamilySymbol

@@ -11,8 +11,7 @@ namespace Autodesk.Revit.Attributes
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
     public partial class TransactionAttribute : Attribute
     {
-        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-        public TransactionMode Mode { get; }
+        public TransactionAttribute(TransactionMode mode) { }
     }
 }
 
@@ -20,8 +19,7 @@ namespace Autodesk.Revit.Exceptions
 {
     public partial class OperationCanceledException : System.Exception
     {
-        public OperationCanceledException() : base("The user cancelled the operation.") { }
-        public OperationCanceledException(string message) : base(message) { }
+        internal OperationCanceledException() : base("The user cancelled the operation.") { }
     }
 }
 
@@ -47,22 +45,14 @@ namespace Autodesk.Revit.UI.Selection
 
     public partial class Selection
     {
-        readonly Document _doc;
         List<ElementId> _ids = new();
-        internal Selection(Document doc) { _doc = doc; }
-
-        // Stand-in only: what the user will pick, one collection per PickObjects call.
-        public readonly Queue<ICollection<ElementId>> Picks = new();
+        internal Selection(Document doc) { }
 
         public ICollection<ElementId> GetElementIds() => _ids.ToList();
-        public void SetElementIds(ICollection<ElementId> elementIds) => _ids = elementIds?.ToList() ?? throw new ArgumentNullException(nameof(elementIds));
 
-        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
-        {
-            if (!Picks.TryDequeue(out var ids)) throw new Autodesk.Revit.Exceptions.OperationCanceledException();
-            return ids.Select(_doc.GetElement).Where(e => e != null && (selectionFilter == null || selectionFilter.AllowElement(e)))
-                      .Select(e => new Reference(e)).ToList();
-        }
+        // Stand-in only: the user cancels every pick.
+        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
+            throw new Autodesk.Revit.Exceptions.OperationCanceledException();
     }
 }
 
@@ -71,10 +61,10 @@ namespace Autodesk.Revit.UI
     using Autodesk.Revit.ApplicationServices;
     using Autodesk.Revit.UI.Selection;
 
-    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
-    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Yes = 6, No = 7, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
-    public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
-    [Flags] public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+    public enum Result { Succeeded = 0, Cancelled = 1 }
+    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Yes = 6, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003 }
+    public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003 }
+    [Flags] public enum TaskDialogCommonButtons { Ok = 1, Yes = 2, No = 4, Cancel = 8 }
     public enum ExternalEventRequest { Accepted = 0, Pending = 1 }
 
     public interface IExternalCommand { Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements); }
@@ -217,12 +207,11 @@ namespace Autodesk.Revit.UI
     public partial class ExternalEvent
     {
         static readonly List<ExternalEvent> EnAttente = new();
-        readonly IExternalEventHandler _handler;
-        ExternalEvent(IExternalEventHandler handler) { _handler = handler; }
+        ExternalEvent() { }
 
-        public static ExternalEvent Create(IExternalEventHandler handler) => new(handler ?? throw new ArgumentNullException(nameof(handler)));
+        public static ExternalEvent Create(IExternalEventHandler handler) => handler != null ? new() : throw new ArgumentNullException(nameof(handler));
 
-        // La demande attend que l'hôte l'exécute (ExecutePending).
+        // La demande attend que l'hôte l'exécute.
         public ExternalEventRequest Raise()
         {
             lock (EnAttente)
@@ -231,15 +220,6 @@ namespace Autodesk.Revit.UI
                 EnAttente.Add(this);
                 return ExternalEventRequest.Accepted;
             }
-        }
-
-        // Stand-in only: the host runs the raised events' handlers; returns how many ran.
-        public static int ExecutePending(UIApplication application)
-        {
-            List<ExternalEvent> l;
-            lock (EnAttente) { l = EnAttente.ToList(); EnAttente.Clear(); }
-            foreach (var e in l) e._handler.Execute(application);
-            return l.Count;
         }
     }
 

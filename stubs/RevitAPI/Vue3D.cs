@@ -60,18 +60,15 @@ namespace Autodesk.Revit.DB
     public partial class OverrideGraphicSettings
     {
         public OverrideGraphicSettings() { }
-        public int Transparency { get; private set; }
         public Color ProjectionLineColor { get; private set; }   // null : pas de surcharge
-        public ElementId ProjectionLinePatternId { get; private set; } = ElementId.InvalidElementId;
 
         public OverrideGraphicSettings SetSurfaceTransparency(int transparency)
         {
             if (transparency is < 0 or > 100) throw new ArgumentOutOfRangeException(nameof(transparency));
-            Transparency = transparency;
             return this;
         }
         public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color ?? throw new ArgumentNullException(nameof(color)); return this; }
-        public OverrideGraphicSettings SetProjectionLinePatternId(ElementId linePatternId) { ProjectionLinePatternId = linePatternId ?? throw new ArgumentNullException(nameof(linePatternId)); return this; }
+        public OverrideGraphicSettings SetProjectionLinePatternId(ElementId linePatternId) => linePatternId != null ? this : throw new ArgumentNullException(nameof(linePatternId));
         internal OverrideGraphicSettings Copie() => (OverrideGraphicSettings)MemberwiseClone();
     }
 
@@ -82,11 +79,9 @@ namespace Autodesk.Revit.DB
             if (eyePosition == null || upDirection == null || forwardDirection == null) throw new ArgumentNullException();
             if (Math.Abs(upDirection.Norme() - 1) > 1e-6 || Math.Abs(forwardDirection.Norme() - 1) > 1e-6 || Math.Abs(upDirection.Scalaire(forwardDirection)) > 1e-6)
                 throw new ArgumentException("The up and forward directions must be unit vectors at right angles.");
-            EyePosition = eyePosition;
             UpDirection = upDirection;
             ForwardDirection = forwardDirection;
         }
-        public XYZ EyePosition { get; }
         public XYZ UpDirection { get; }
         public XYZ ForwardDirection { get; }
     }
@@ -95,7 +90,7 @@ namespace Autodesk.Revit.DB
     {
         // L'orientation d'une vue neuve : isométrique, vue du Sud-Est, au-dessus.
         ViewOrientation3D _orientation = new(XYZ.Origine, new XYZ(-1, 1, 2).Fois(1 / Math.Sqrt(6)), new XYZ(-1, 1, -1).Fois(1 / Math.Sqrt(3)));
-        public bool IsLocked { get; private set; }
+        internal bool IsLocked { get; private set; }
         public ViewOrientation3D GetOrientation() => _orientation;
         public void SetOrientation(ViewOrientation3D newViewOrientation3D)
         {
@@ -207,7 +202,6 @@ namespace Autodesk.Revit.DB
 
     public partial class Document
     {
-        public bool IsFamilyDocument => OwnerFamily != null;
         public Family OwnerFamily { get; internal set; }
 
         public bool Close(bool saveModified)
