@@ -45,10 +45,9 @@ namespace Autodesk.Revit.UI.Selection
 
     public partial class Selection
     {
-        List<ElementId> _ids = new();
-        internal Selection(Document doc) { }
+        internal Selection() { }
 
-        public ICollection<ElementId> GetElementIds() => _ids.ToList();
+        public ICollection<ElementId> GetElementIds() => new List<ElementId>(); // rien n'est sélectionné
 
         // Stand-in only: the user cancels every pick.
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
@@ -90,7 +89,7 @@ namespace Autodesk.Revit.UI
         public UIDocument(Document document)
         {
             Document = document ?? throw new ArgumentNullException(nameof(document));
-            _etat = Etats.GetValue(document, d => new Etat { Sel = new Selection.Selection(d) });
+            _etat = Etats.GetValue(document, d => new Etat { Sel = new Selection.Selection() });
         }
         public Document Document { get; }
         public Selection.Selection Selection => _etat.Sel;
@@ -206,7 +205,7 @@ namespace Autodesk.Revit.UI
 
     public partial class ExternalEvent
     {
-        static readonly List<ExternalEvent> EnAttente = new();
+        bool _enAttente;
         ExternalEvent() { }
 
         public static ExternalEvent Create(IExternalEventHandler handler) => handler != null ? new() : throw new ArgumentNullException(nameof(handler));
@@ -214,10 +213,10 @@ namespace Autodesk.Revit.UI
         // La demande attend que l'hôte l'exécute.
         public ExternalEventRequest Raise()
         {
-            lock (EnAttente)
+            lock (this)
             {
-                if (EnAttente.Contains(this)) return ExternalEventRequest.Pending;
-                EnAttente.Add(this);
+                if (_enAttente) return ExternalEventRequest.Pending;
+                _enAttente = true;
                 return ExternalEventRequest.Accepted;
             }
         }
