@@ -522,7 +522,9 @@ namespace IsoTuyauterie.Coeur
                     var porteur = _comp[k.VersComposant.Value];
                     if (!porteur.EstTube
                         || porteur.Connecteurs.Any(x => x.VersComposant == c.Id)) continue; // bout à bout
-                    var ar = Aretes.FirstOrDefault(a => a.Tubes.Contains(porteur));
+                    // Le tube porteur peut être déjà coupé par un autre piquage : sa moitié la plus proche.
+                    var ar = Aretes.Where(a => a.Tubes.Contains(porteur))
+                        .OrderBy(a => DistanceSegment(k.Position, a.A.PointModele, a.B.PointModele)).FirstOrDefault();
                     if (ar == null) continue;
                     _piquages[c.Id] = porteur.Id;
                     // Pied de la perpendiculaire depuis le connecteur sur l'arête porteuse.

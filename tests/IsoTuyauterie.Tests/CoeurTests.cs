@@ -92,6 +92,21 @@ public class CoeurTests
     }
 
     [Fact]
+    public void Deux_piquages_sur_un_tube_coupent_chacun_sa_moitie()
+    {
+        // Deux piquages à 300 et 700 mm sur un tube de 1000 mm, que le tube ne voit pas.
+        Composant Piquage(long id, double x) => Piece(id, "Raccord", "TapPerpendicular", "Piquage",
+            new Connecteur { Index = 0, Position = V(x, 50), Direction = V(0, -1), Diametre = 50, VersComposant = 1 },
+            K(1, V(x, 150), V(0, 1), 50));
+        var reseau = new Reseau { Nom = "P", Composants = new() { Tube(1, V(0, 0), V(1000, 0)), Piquage(20, 300), Piquage(21, 700) } };
+
+        var analyse = Analyse.Construire(reseau, new Reglages());
+
+        Assert.Equal(V(700, 0), analyse.Noeuds.Single(n => n.Composant?.Id == 21).PointModele);
+        Assert.Equal(new[] { 300.0, 300, 400 }, analyse.Aretes.Where(a => a.Tubes.Any(t => t.Id == 1)).Select(a => a.Longueur).Order());
+    }
+
+    [Fact]
     public void Classer_par_type_de_piece_par_regle_puis_par_connecteurs()
     {
         var r = new Reglages();

@@ -130,6 +130,9 @@ namespace IsoTuyauterie
             {
                 var avertissements = new List<string>();
                 var nom = asm.AssemblyTypeName;
+                // Vue et feuille à ouvrir à la fin : celles d'avant si cet assemblage échoue.
+                var vueAvant = premiereVue;
+                var feuilleAvant = derniereFeuille;
                 // Une transaction par assemblage, ouverte à l'intérieur du traitement :
                 // un échec ne défait pas ce qui a déjà été créé pour les autres, et
                 // une exception ne laisse jamais la transaction ouverte à l'abandon.
@@ -227,6 +230,8 @@ namespace IsoTuyauterie
                         // Échec : on défait cet assemblage, on le signale et on
                         // passe à l'assemblage suivant.
                         if (trans.HasStarted()) trans.RollBack();
+                        premiereVue = vueAvant;          // les siennes sont défaites avec lui
+                        derniereFeuille = feuilleAvant;
                         bilan.Add($"• {nom} : échec — " + ex.Message);
                         continue;
                     }
