@@ -1,5 +1,4 @@
 using IsoTuyauterie.Modele;
-using IsoTuyauterie.Revit;
 using System.Globalization;
 
 namespace IsoTuyauterie.Coeur
@@ -82,7 +81,7 @@ namespace IsoTuyauterie.Coeur
             return Maths.Borner(_r.Facteur * System.Math.Sqrt(a.Longueur), _r.LongueurMin, _r.LongueurMax);
         }
 
-        /// <summary>3D-37 : orientation de la vue = 4 quadrants à 90°, choisis au placement.
+        /// <summary>Orientation de la vue = 4 quadrants à 90°, choisis au placement.
         /// Le dessin reste isométrique (angles 30°) quelle que soit l'orientation.</summary>
         private V2 Projeter(V3 p)
         {
@@ -90,12 +89,12 @@ namespace IsoTuyauterie.Coeur
             return new V2((p.X - p.Y) * C30, (p.X + p.Y) * 0.5 + p.Z);
         }
 
-        // --- 1. placement 3D ---------------------------------------------
+        // --- placement 3D --------------------------------------------------
         private void Placer()
         {
             if (_o.Presentation)
             {
-                // §10 : même géométrie 3D, autre œil. Pas de façade droite, pas de tournage,
+                // Même géométrie 3D, autre œil. Pas de façade droite, pas de tournage,
                 // pas de contrôle de croisement : la dimétrie se lit naturellement.
                 foreach (Noeud n in _an.Noeuds) _pos[n] = _o.Projection(n.PointModele);
                 _d.Croisements = Iso.Croisements(_an.Aretes, n => _pos[n]);
@@ -210,7 +209,7 @@ namespace IsoTuyauterie.Coeur
 
         private string DN(double d) => string.Format(Fr, _r.FormatDN, System.Math.Round(d));
 
-        // --- 2. dessin seul (spec §9.1) ------------------------------------
+        // --- dessin seul ---------------------------------------------------
         private void Produire()
         {
             _d.Titre = _an.Reseau.Nom;
@@ -226,7 +225,7 @@ namespace IsoTuyauterie.Coeur
             // Placement des textes d'abord : les traits doivent s'écarter des balises.
             PreparerPointsDeCote();
 
-            // --- tronçons en premier (spec §4 : à l'export tout est dessiné) ---
+            // --- tronçons en premier (à l'export tout est dessiné) ---
             foreach (Arete a in _an.Aretes)
             {
                 List<V3> pts = _pts[a];
@@ -293,10 +292,10 @@ namespace IsoTuyauterie.Coeur
             }
 
             // Cotes en chaîne par alignement, sur les tronçons droits et en pente visibles.
-            foreach (var coude in _an.Aretes.Where(a => (a.Genre == Genre.Axe || a.Genre == Genre.Pente) && (_pos[a.B] - _pos[a.A]).Longueur >= 0.5)
+            foreach (var alignement in _an.Aretes.Where(a => (a.Genre == Genre.Axe || a.Genre == Genre.Pente) && (_pos[a.B] - _pos[a.A]).Longueur >= 0.5)
                                             .GroupBy(a => a.Alignement))
-                if (CotesEnChaine(coude.ToList()) > 1 && _r.CoteTotaleParAlignement)
-                    CoteTotale(coude.ToList());
+                if (CotesEnChaine(alignement.ToList()) > 1 && _r.CoteTotaleParAlignement)
+                    CoteTotale(alignement.ToList());
             foreach (Noeud n in _an.Noeuds) SymboleNoeud(n);
             if (_r.CotesNiveau) Niveaux();
             if (_r.Soudures) Soudures();
@@ -307,7 +306,7 @@ namespace IsoTuyauterie.Coeur
                 return;
             }
 
-            // Spec §9.2 : les cotes n'écrasent ni traits ni symboles. On collecte les
+            // Les cotes n'écrasent ni traits ni symboles. On collecte les
             // ancres (cotes repoussées de leur ligne + tracés), puis on place les textes.
             var ancres = _d.Cotes.Select(c => (c.A + c.Decalage, c.B + c.Decalage, 0.5))
                 .Concat(_d.Traits.Where(t => t.Style == StyleTrait.Axe || t.Style == StyleTrait.Fin)
@@ -357,7 +356,7 @@ namespace IsoTuyauterie.Coeur
         }
 
         /// <summary>
-        /// Numérote et place les soudures (spec §8.1), dans l'ordre de la nomenclature.
+        /// Numérote et place les soudures, dans l'ordre de la nomenclature.
         /// </summary>
         private void Soudures()
         {
@@ -391,7 +390,7 @@ namespace IsoTuyauterie.Coeur
         }
 
         /// <summary>
-        /// Position de soudure portée par le tronçon qui contient ses composants (spec §8.1).
+        /// Position de soudure portée par le tronçon qui contient ses composants.
         /// Sans tronçon, la soudure reste à l'axe du noeud de l'un de ses composants.
         /// </summary>
         private V2 PositionSoudure(Soudure s)
@@ -409,8 +408,8 @@ namespace IsoTuyauterie.Coeur
                 double l2 = dir.Dot(dir);
                 double u = l2 < 1e-9 ? 0.5 : Maths.Borner((s.Position - a.A.PointModele).Dot(dir) / l2, 0, 1);
                 V2 pa = _pos[a.A], pb = _pos[a.B], dv = pb - pa;
-                double long2 = dv.Longueur;
-                if (long2 > 4) u = Maths.Borner(u, 2.0 / long2, 1 - 2.0 / long2);
+                double longueur = dv.Longueur;
+                if (longueur > 4) u = Maths.Borner(u, 2.0 / longueur, 1 - 2.0 / longueur);
                 return pa + dv * u;
             }
             Noeud n = _an.Noeuds.FirstOrDefault(x => x.Composant == s.A || x.Composant == s.B);
@@ -438,7 +437,7 @@ namespace IsoTuyauterie.Coeur
             n.Nature != Nature.Bouchon;
 
         /// <summary>
-        /// Points caractéristiques de chaque tronçon (spec §3.3 & §4) : extrémités et,
+        /// Points caractéristiques de chaque tronçon : extrémités et,
         /// en mode détaillé, connecteurs des composants en ligne et des poses situés
         /// sur le tronçon, à 0,8 au moins des extrémités et l'un de l'autre.
         /// </summary>
@@ -491,7 +490,7 @@ namespace IsoTuyauterie.Coeur
             return (-1, 0);
         }
 
-        /// <summary>Méthode de cotation (CDC §2.1 bis « longueurs cotées ») : distance
+        /// <summary>Méthode de cotation (« longueurs cotées ») : distance
         /// réelle entre les points cotés, ou longueur mesurée en plan (plate, réductrice).</summary>
         private double Mesure(V3 a, V3 b, bool pente)
         {
@@ -521,7 +520,7 @@ namespace IsoTuyauterie.Coeur
             var suite = new List<(V3 p, Arete a)>();
             var vues = new HashSet<Arete>();
             Noeud ici = depart;
-            var centres = new HashSet<V3>();   // 3D-48 : brides/manchons d'un alignement central
+            var centres = new HashSet<V3>();   // brides/manchons d'un alignement central
             while (true)
             {
                 Arete a = voisins[ici].FirstOrDefault(x => !vues.Contains(x));
@@ -583,10 +582,10 @@ namespace IsoTuyauterie.Coeur
         {
             V2 p = _pos[n];
             // Orientation = direction du premier tronçon de longueur visible : une
-            // tangente nulle est refusée (spec §5.4).
+            // tangente nulle est refusée.
             double dir = 0;
-            Arete ref_ = n.Aretes.FirstOrDefault(a => (_pos[a.Autre(n)] - p).Longueur > 0.1);
-            if (ref_ != null) dir = (_pos[ref_.Autre(n)] - p).Angle;
+            Arete premiere = n.Aretes.FirstOrDefault(a => (_pos[a.Autre(n)] - p).Longueur > 0.1);
+            if (premiere != null) dir = (_pos[premiere.Autre(n)] - p).Angle;
 
             if (n.Nature == Nature.Extremite)
             {
@@ -594,7 +593,7 @@ namespace IsoTuyauterie.Coeur
                     _d.Symboles.Add(new Symbole(n.Suite ? "Suite" : "Extremite", p, dir));
                 if (n.Suite)
                 {
-                    V2 e = ref_ != null ? (p - _pos[ref_.Autre(n)]).Unitaire : new V2(1, 0);
+                    V2 e = premiere != null ? (p - _pos[premiere.Autre(n)]).Unitaire : new V2(1, 0);
                     string bloc = n.SuiteVers.HasValue ? _o.Renvoi?.Invoke(n.SuiteVers.Value) : null;
                     string txt = bloc ?? ("SUITE" + (n.SuiteVers.HasValue ? $" (élt {n.SuiteVers})" : ""));
                     double demi = txt.Length * _r.TailleTexte * 0.3;
@@ -614,7 +613,7 @@ namespace IsoTuyauterie.Coeur
                     a.Autre(n).Composant != null && petit.VersComposant is long c &&
                     (a.Autre(n).Composant.Id == c || a.Tubes.Any(t => t.Id == c)));
                 if (axe != null) dir = (_pos[axe.Autre(n)] - p).Angle;
-                else if (ref_ != null) dir = (_pos[ref_.Autre(n)] - p).Angle;
+                else if (premiere != null) dir = (_pos[premiere.Autre(n)] - p).Angle;
             }
 
             if (!_o.Presentation)
@@ -634,25 +633,25 @@ namespace IsoTuyauterie.Coeur
                     }
                     break;
                 case Nature.Coude:
-                    // BIAIS dessiné : l'angle est déjà coté sur le triangle — pas de doublon (spec §5.4).
+                    // BIAIS dessiné : l'angle est déjà coté sur le triangle — pas de doublon.
                     bool biaise = n.Aretes.Any(a => a.Genre == Genre.BiaisPlan || a.Genre == Genre.BiaisVertical || a.Genre == Genre.Biais3D);
                     if (System.Math.Abs(n.AngleCoude - 90) > 1 && n.AngleCoude > 1 && !biaise)
                         _d.Textes.Add(new Texte(p - n2 * 4, n.AngleCoude.ToString("0.#", Fr) + "°", 0) { Rouge = true });
                     break;
                 case Nature.Accessoire:
-                    // « ? » : composant reconnu mais non modélisable (spec §5.4)
+                    // « ? » : composant reconnu mais non modélisable
                     _d.Textes.Add(new Texte(p, "?", 0));
                     break;
             }
             _coteRepere[n] = n2;
-            // Repères des coudes et brides selon le réglage (spec §9.2 bis)
+            // Repères des coudes et brides selon le réglage
             bool repereJoint = _r.ReperesCoudesBrides || (n.Nature != Nature.Coude && n.Nature != Nature.Bride);
             if (n.Repere > 0 && repereJoint)
-                // Même numérotation que la nomenclature/débit (spec §8)
+                // Même numérotation que la nomenclature/débit
                 _d.Textes.Add(new Texte(p + n2 * 11, TexteRepere(n.Repere, _d.Nomenclature.Count), 0) { Cadre = true });
         }
 
-        /// <summary>Cote des niveaux Z axe (spec §3.3) : extrémités + bouts de pente et de biais vertical.</summary>
+        /// <summary>Cote des niveaux Z axe : extrémités + bouts de pente et de biais vertical.</summary>
         private void Niveaux()
         {
             var aCoter = new HashSet<Noeud>();
@@ -751,7 +750,7 @@ namespace IsoTuyauterie.Coeur
         }
 
         /// <summary>
-        /// Nomenclature (spec §9.4) : regroupe par nature + famille + type + taille —
+        /// Nomenclature : regroupe par nature + famille + type + taille —
         /// deux clapets de types différents restent deux repères distincts.
         /// </summary>
         private void NumeroterComposants()
@@ -797,7 +796,7 @@ namespace IsoTuyauterie.Coeur
         }
 
         /// <summary>
-        /// Parcours en largeur depuis les extrémités, les plus basses d'abord (spec §9.3).
+        /// Parcours en largeur depuis les extrémités, les plus basses d'abord.
         /// </summary>
         private IEnumerable<Arete> OrdreParcours()
         {

@@ -3,7 +3,7 @@ using IsoTuyauterie.Coeur;
 namespace IsoTuyauterie.Modele;
 
 /// <summary>
-/// Place les textes du dessin à l'écart des traits, des cotes et les uns des autres (spec §9.2).
+/// Place les textes du dessin à l'écart des traits, des cotes et les uns des autres.
 /// </summary>
 public static class Disposition
 {
