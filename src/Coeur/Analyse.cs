@@ -466,12 +466,11 @@ namespace IsoTuyauterie.Coeur
                                                 HashSet<long> vus)
         {
             var inter = new List<Composant>();
-            var sortie = depart;
+            var k = depart;
             var t = tube;
 
             while (true)
             {
-                var k = sortie;
                 if (k.Libre || !EstMembre(k.VersComposant))
                 {
                     if (!k.Libre) k.HorsAssemblage = true;
@@ -499,10 +498,9 @@ namespace IsoTuyauterie.Coeur
                     .FirstOrDefault(c => c.VersComposant == t.Id
                         && (!k.VersConnecteur.HasValue || c.Index == k.VersConnecteur))
                     ?? suivant.Connecteurs.OrderBy(c => (c.Position - k.Position).Longueur).First();
-                var suiv = suivant.Connecteurs.First(c => !ReferenceEquals(c, entree));
+                k = suivant.Connecteurs.First(c => !ReferenceEquals(c, entree));
 
                 t = suivant;
-                sortie = suiv;
             }
         }
 
@@ -574,9 +572,9 @@ namespace IsoTuyauterie.Coeur
                         if (!seen.Add(clé)) continue;
                         if (_piquages.TryGetValue(c.Id, out long p1) && o.Id != p1) continue;
                         if (_piquages.TryGetValue(o.Id, out long p2) && c.Id != p2) continue;
-                        Nature ca(Composant x) => x.EstTube ? Nature.Tube
+                        Nature NatureDe(Composant x) => x.EstTube ? Nature.Tube
                             : (_noeudDe.TryGetValue(x.Id, out var nd) ? nd.Nature : Nature.Accessoire);
-                        var nA = ca(c); var nB = ca(o);
+                        var nA = NatureDe(c); var nB = NatureDe(o);
                         if (!ASouder(nA) || !ASouder(nB)) continue;
                         // Brides entre elles : un joint boulonné, pas une soudure.
                         if (nA == Nature.Bride && nB == Nature.Bride) continue;
