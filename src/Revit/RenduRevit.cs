@@ -128,8 +128,8 @@ internal class RenduRevit
         foreach (CoteAngle c in d.CotesAngle)
         {
             double a0 = c.Dir1.Angle, da = c.Dir2.Angle - a0;
-            for (; da <= -Math.PI; da += 2 * Math.PI) { }
-            for (; da > Math.PI; da -= 2 * Math.PI) { }
+            while (da <= -Math.PI) da += 2 * Math.PI;
+            while (da > Math.PI) da -= 2 * Math.PI;
             ElementId id = Texte3D(new Texte(c.Centre + V2.Polaire(a0 + da / 2, c.Rayon + 2.2), "angle " + c.Valeur, 0) { Rouge = true }, versModele);
             if (id != null) crees.Add(id);
         }
@@ -148,7 +148,7 @@ internal class RenduRevit
     public ElementId Texte3D(Texte t, Func<V2, XYZ> versModele)
     {
         double taille = t.Taille > 0 ? t.Taille : _r.TailleTexte;
-            TextNoteOptions opts = new(TypeTexte(taille, t.Cadre, t.Rouge, t.Gras, t.Bleu).Id)
+        TextNoteOptions opts = new(TypeTexte(taille, t.Cadre, t.Rouge, t.Gras, t.Bleu).Id)
         {
             HorizontalAlignment = t.Alignement == Alignement.Centre ? HorizontalTextAlignment.Center : HorizontalTextAlignment.Left,
             VerticalAlignment = t.Alignement == Alignement.Gauche ? VerticalTextAlignment.Bottom : VerticalTextAlignment.Middle,
@@ -280,9 +280,9 @@ internal class RenduRevit
         string source = _r.SourceSymbole(s.Nom, s.Designation);
         if (!string.IsNullOrWhiteSpace(source))
         {
-            if (source.StartsWith("Symbole ISO : "))
+            if (source.StartsWith(Reglages.PrefixeIso))
             {
-                string autre = source.Substring("Symbole ISO : ".Length).Trim();
+                string autre = source.Substring(Reglages.PrefixeIso.Length).Trim();
                 if (autre != s.Nom && Symboles.Noms.Contains(autre))
                     s = new Symbole(autre, s.Position, s.Angle, s.ComposantId) { Designation = s.Designation };
             }
@@ -411,8 +411,8 @@ internal class RenduRevit
     public static List<FamilySymbol> SymbolesProjet(Document doc) =>
         new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
             .Where(t => t.Category != null
-                        && ((long)Compat.Bic(t.Category) == (long)BuiltInCategory.OST_GenericAnnotation
-                            || (long)Compat.Bic(t.Category) == (long)BuiltInCategory.OST_DetailComponents))
+                        && (Compat.Bic(t.Category) == BuiltInCategory.OST_GenericAnnotation
+                            || Compat.Bic(t.Category) == BuiltInCategory.OST_DetailComponents))
             .OrderBy(NomFamille)
             .ToList();
 

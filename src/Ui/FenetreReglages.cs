@@ -178,7 +178,7 @@ public class FenetreReglages : Window
         var noms = Symboles.Noms.Where(n => n != "Pente" && n != "Nord" && n != "Extremite"
             && n != "Suite" && n != "Soudure").ToList();
         var sources = new List<string> { "" }
-            .Concat(noms.Select(n => "Symbole ISO : " + n))
+            .Concat(noms.Select(n => Reglages.PrefixeIso + n))
             .Concat(_symbolesProjet)
             .ToList();
         foreach (var s in _r.Symboles ?? new List<ChoixSymbole>())
