@@ -20,7 +20,7 @@ namespace IsoTuyauterie
             Document doc = ui.Document;
 
             // Vues exportables du projet : vues « ISO - … » ou isométriques 3D
-            var feuilles = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>()
+            var isos = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>()
                 .Where(v => !v.IsTemplate && ((v is ViewDrafting || v is ViewSheet) && v.Name.StartsWith("ISO - ")
                                               || v is View3D && IsoTuyauterie.Revit.Stockage.Lire(v) != null))
                 .OrderBy(v => v.Name)
@@ -28,27 +28,27 @@ namespace IsoTuyauterie
 
             View active = ui.ActiveView;
             List<View> aExporter;
-            if (active is ViewSheet || feuilles.Any(v => v.Id == active.Id))
+            if (active is ViewSheet || isos.Any(v => v.Id == active.Id))
             {
                 // On est déjà sur une isométrique : on propose la vue active ou tout exporter
                 aExporter = new List<View> { active };
-                if (feuilles.Count > 1)
+                if (isos.Count > 1)
                 {
                     var choix = new TaskDialog("Isométriques")
                     {
                         MainInstruction = "Que faut-il exporter ?",
                         CommonButtons = TaskDialogCommonButtons.Cancel
                     };
-                    choix.AddCommandLink((TaskDialogCommandLinkId)1001, "La vue active", active.Name);
-                    choix.AddCommandLink((TaskDialogCommandLinkId)1002, $"Toutes les isométriques ({feuilles.Count})");
+                    choix.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "La vue active", active.Name);
+                    choix.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, $"Toutes les isométriques ({isos.Count})");
                     var r = choix.Show();
-                    if ((int)r == 1002) aExporter = feuilles;
-                    else if ((int)r != 1001) return Result.Cancelled;
+                    if (r == TaskDialogResult.CommandLink2) aExporter = isos;
+                    else if (r != TaskDialogResult.CommandLink1) return Result.Cancelled;
                 }
             }
-            else if (feuilles.Count > 0)
+            else if (isos.Count > 0)
             {
-                aExporter = feuilles;
+                aExporter = isos;
             }
             else
             {
@@ -62,16 +62,16 @@ namespace IsoTuyauterie
             Directory.CreateDirectory(dossier);
 
             var erreurs = new List<string>();
-            foreach (var feuille in aExporter)
+            foreach (var vue in aExporter)
             {
-                string nom = IsoTuyauterie.CommandeGenerer.Fichier(feuille.Name);
+                string nom = IsoTuyauterie.CommandeGenerer.Fichier(vue.Name);
                 // DWG
                 try
                 {
                     var opts = new DWGExportOptions { MergedViews = true };
-                    doc.Export(dossier, nom, new List<ElementId> { feuille.Id }, opts);
+                    doc.Export(dossier, nom, new List<ElementId> { vue.Id }, opts);
                 }
-                catch (Exception ex) { erreurs.Add("DWG " + feuille.Name + " : " + ex.Message); }
+                catch (Exception ex) { erreurs.Add("DWG " + vue.Name + " : " + ex.Message); }
                 // PDF
                 try
                 {
@@ -82,7 +82,7 @@ namespace IsoTuyauterie
                         HideCropBoundaries = true,
                         HideScopeBoxes = true
                     };
-                    if (feuille is ViewSheet)
+                    if (vue is ViewSheet)
                     {
                         // Feuille : format de la feuille, à l'échelle 100 %
                         opts.PaperFormat = ExportPaperFormat.Default;
@@ -96,9 +96,9 @@ namespace IsoTuyauterie
                         opts.PaperOrientation = PageOrientationType.Landscape;
                         opts.ZoomType = ZoomType.FitToPage;
                     }
-                    doc.Export(dossier, new List<ElementId> { feuille.Id }, opts);
+                    doc.Export(dossier, new List<ElementId> { vue.Id }, opts);
                 }
-                catch (Exception ex) { erreurs.Add("PDF " + feuille.Name + " : " + ex.Message); }
+                catch (Exception ex) { erreurs.Add("PDF " + vue.Name + " : " + ex.Message); }
             }
 
             try { Process.Start("explorer.exe", "\"" + dossier + "\""); } catch { }

@@ -24,11 +24,11 @@ namespace IsoTuyauterie
                 MainContent = "Chaque iso retrouve ses axes, cotes et annotations dans sa propre vue ; ce qui s'est égaré dans d'autres vues est retiré.",
                 CommonButtons = TaskDialogCommonButtons.Cancel
             };
-            choix.AddCommandLink((TaskDialogCommandLinkId)1001, "Vue active seulement (« " + vueActive?.Name + " »)");
-            choix.AddCommandLink((TaskDialogCommandLinkId)1002, "Toutes les vues du projet");
+            choix.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Vue active seulement (« " + vueActive?.Name + " »)");
+            choix.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Toutes les vues du projet");
             var r = choix.Show();
-            if ((int)r != 1001 && (int)r != 1002) return Result.Cancelled;
-            bool tout = (int)r == 1002;
+            if (r != TaskDialogResult.CommandLink1 && r != TaskDialogResult.CommandLink2) return Result.Cancelled;
+            bool tout = r == TaskDialogResult.CommandLink2;
 
             var rapports = new List<string>();
 
@@ -56,7 +56,7 @@ namespace IsoTuyauterie
                 var idsIsos = new HashSet<long>(IsoTuyauterie.Revit.Stockage.VuesIso(doc).Select(v => IsoTuyauterie.Revit.Compat.Id(v.Id)));
                 IEnumerable<View> aExaminer = tout
                     ? new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>()
-                    : (IEnumerable<View>)new View[] { vueActive };
+                    : new View[] { vueActive };
 
                 int supprimes = 0, vues = 0;
                 foreach (var v in aExaminer
