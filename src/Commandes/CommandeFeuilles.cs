@@ -24,7 +24,7 @@ public class CommandeFeuilles : IExternalCommand
 
         // Groupes d'isos (un par assemblage), avec leurs nomenclatures déjà enregistrées.
         var groupes = new Dictionary<string, Groupe>();
-        Groupe lv(string nom)
+        Groupe GroupeDe(string nom)
         {
             if (!groupes.TryGetValue(nom, out var g)) groupes[nom] = g = new Groupe { Nom = nom };
             return g;
@@ -34,7 +34,7 @@ public class CommandeFeuilles : IExternalCommand
         {
             DonneesIso donnees = Stockage.Lire(v);
             var asm = doc.GetElement(donnees.Assemblage) as AssemblyInstance;
-            Groupe g = lv(asm?.AssemblyTypeName ?? v.Name.Replace("ISO 3D - ", ""));
+            Groupe g = GroupeDe(asm?.AssemblyTypeName ?? v.Name.Replace("ISO 3D - ", ""));
             g.Vues.Add(v);
             g.Nomenclatures.AddRange(
                 donnees.Nomenclatures.Where(id => doc.GetElement(id) is ViewSchedule && !g.Nomenclatures.Contains(id)));
@@ -43,7 +43,7 @@ public class CommandeFeuilles : IExternalCommand
         // Vues schématiques (ISO - ...) rattachées par nom d'assemblage.
         foreach (ViewDrafting v in new FilteredElementCollector(doc).OfClass(typeof(ViewDrafting)).Cast<ViewDrafting>()
                      .Where(v => !v.IsTemplate && v.Name.StartsWith("ISO - ")))
-            lv(v.Name.Substring(6) + " (schématique)").Vues.Add(v);
+            GroupeDe(v.Name.Substring(6) + " (schématique)").Vues.Add(v);
 
         // Groupes sans nomenclature : on les rattache par le NOM de l'assemblage
         // ("X - Nomenclature" / "X - Débit des tubes").
