@@ -171,25 +171,25 @@ namespace IsoTuyauterie
 
                             trans.Start();
                             var neuve = existante == null;
-                            var vueNeuve = Iso3D.Generer(doc, asm, reglages, existante, avertissements,
+                            var vue = Iso3D.Generer(doc, asm, reglages, existante, avertissements,
                                 reglages.Orientation, null);
-                            premiereVue = vueNeuve;
+                            premiereVue = vue;
                             // Une vue neuve peut recevoir une seconde vue, d'une autre orientation.
-                            var vues = new List<View> { vueNeuve };
+                            var vues = new List<View> { vue };
                             if (neuve && reglages.SecondeVue)
                             {
-                                int cote = reglages.OrientationSeconde >= 0
+                                int orientation = reglages.OrientationSeconde >= 0
                                     ? reglages.OrientationSeconde
                                     : (Iso3D.DernierQuadrant + 2) % 4;
                                 vues.Add(Iso3D.Generer(doc, asm, reglages, null, avertissements,
-                                    cote, "ISO 3D - " + nom + " (" + Iso.Orientations[cote] + ")"));
+                                    orientation, "ISO 3D - " + nom + " (" + Iso.Orientations[orientation] + ")"));
                             }
                             // Une mise à jour ne place la vue que si elle n'est plus sur aucune feuille.
-                            bool aPlacer = neuve || !Revit.Feuilles.SurUneFeuille(doc, vueNeuve);
+                            bool aPlacer = neuve || !Revit.Feuilles.SurUneFeuille(doc, vue);
                             ViewSheet feuille = null;
                             if (aPlacer)
                                 feuille = Revit.Feuilles.Placer(doc, nom, vues,
-                                    Stockage.Lire(vueNeuve)?.Nomenclatures ?? new List<ElementId>(),
+                                    Stockage.Lire(vue)?.Nomenclatures ?? new List<ElementId>(),
                                     reglages, feuilleCible, avertissements);
                             if (feuille != null) derniereFeuille = feuille;
                         }
