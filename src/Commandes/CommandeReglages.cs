@@ -14,8 +14,8 @@ namespace IsoTuyauterie
         {
             var r = IsoTuyauterie.Coeur.Reglages.Charger();
             var dlg = new FenetreReglages(r, data.Application.ActiveUIDocument?.Document is Document doc
-                ? System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
-                    IsoTuyauterie.Revit.RenduRevit.SymbolesProjet(doc), IsoTuyauterie.Revit.RenduRevit.NomFamille))
+                ? IsoTuyauterie.Revit.RenduRevit.SymbolesProjet(doc)
+                    .Select(IsoTuyauterie.Revit.RenduRevit.NomFamille).ToList()
                 : null);
             try { new System.Windows.Interop.WindowInteropHelper(dlg).Owner = data.Application.MainWindowHandle; }
             catch { }
