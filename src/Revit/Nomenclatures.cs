@@ -54,11 +54,11 @@ internal static class Nomenclatures
         {
             var app = doc.Application;
             var ancien = app.SharedParametersFilename;
-            var nom = Path.Combine(Path.GetTempPath(), "IsoTuyauterie_parametres.txt");
-            File.WriteAllText(nom, "");
+            var chemin = Path.Combine(Path.GetTempPath(), "IsoTuyauterie_parametres.txt");
+            File.WriteAllText(chemin, "");
             try
             {
-                app.SharedParametersFilename = nom;
+                app.SharedParametersFilename = chemin;
                 var fichier = app.OpenSharedParameterFile()!;
                 var groupe = fichier.Groups["IsoTuyauterie"] ?? fichier.Groups.Create("IsoTuyauterie");
                 var catSet = app.Create.NewCategorySet();
@@ -69,10 +69,10 @@ internal static class Nomenclatures
                         catSet.Insert(cat);
                 }
 
-                foreach (var (nom_, guid) in manquants)
+                foreach (var (nom, guid) in manquants)
                 {
-                    var def = groupe.Definitions[nom_]
-                              ?? groupe.Definitions.Create(new ExternalDefinitionCreationOptions(nom_, SpecTypeId.String.Text)
+                    var def = groupe.Definitions[nom]
+                              ?? groupe.Definitions.Create(new ExternalDefinitionCreationOptions(nom, SpecTypeId.String.Text)
                               {
                                   GUID = guid,
                                   Description = "Écrit par le plugin Isométriques (nomenclatures d'iso).",
@@ -386,24 +386,24 @@ internal static class Nomenclatures
         {
             Vider(def);
             var choix = def.GetSchedulableFields();
-            var idar = new Dictionary<ScheduleFieldId, ScheduleFieldId>();
+            var correspondances = new Dictionary<ScheduleFieldId, ScheduleFieldId>();
             var oubliees = new List<string>();
             foreach (var x in modele.GetFieldOrder())
             {
                 var modF = modele.GetField(x);
-                var einzig = choix.FirstOrDefault(c => c.FieldType == modF.FieldType && c.ParameterId == modF.ParameterId);
+                var equivalent = choix.FirstOrDefault(c => c.FieldType == modF.FieldType && c.ParameterId == modF.ParameterId);
 
-                if (einzig == null) { oubliees.Add(modF.ColumnHeading); continue; }
-                var fM = def.AddField(einzig);
+                if (equivalent == null) { oubliees.Add(modF.ColumnHeading); continue; }
+                var fM = def.AddField(equivalent);
                 fM.ColumnHeading = modF.ColumnHeading;
                 fM.IsHidden = modF.IsHidden;
                 try { fM.DisplayType = modF.DisplayType; } catch { }
-                idar[x] = fM.FieldId;
+                correspondances[x] = fM.FieldId;
             }
             for (var i = 0; i < modele.GetSortGroupFieldCount() && i < 4; i++)
             {
                 var t = modele.GetSortGroupField(i);
-                if (!idar.TryGetValue(t.FieldId, out var cible)) continue;
+                if (!correspondances.TryGetValue(t.FieldId, out var cible)) continue;
                 def.AddSortGroupField(new ScheduleSortGroupField(cible, t.SortOrder)
                 {
                     ShowHeader = t.ShowHeader,
@@ -416,7 +416,7 @@ internal static class Nomenclatures
             for (var i = 0; i < modele.GetFilterCount(); i++)
             {
                 var f = modele.GetFilter(i);
-                if (!idar.TryGetValue(f.FieldId, out var cible)) continue;
+                if (!correspondances.TryGetValue(f.FieldId, out var cible)) continue;
                 try
                 {
                     ScheduleFilter filtreM;
@@ -470,15 +470,15 @@ internal static class Nomenclatures
     /// </summary>
     private static void GarderFiltre(ScheduleDefinition def, ElementId parametre, string titre)
     {
-        var fDesMod = Champ(def, parametre);
-        if (fDesMod == null)
+        var champ = Champ(def, parametre);
+        if (champ == null)
         {
-            fDesMod = Ajouter(def, f => f.ParameterId == parametre, titre);
-            if (fDesMod == null) return;
-            fDesMod.IsHidden = true;
+            champ = Ajouter(def, f => f.ParameterId == parametre, titre);
+            if (champ == null) return;
+            champ.IsHidden = true;
         }
-        if (!Enumerable.Range(0, def.GetFilterCount()).Any(i => def.GetFilter(i).FieldId == fDesMod.FieldId))
-            def.AddFilter(new ScheduleFilter(fDesMod.FieldId, ScheduleFilterType.HasValue));
+        if (!Enumerable.Range(0, def.GetFilterCount()).Any(i => def.GetFilter(i).FieldId == champ.FieldId))
+            def.AddFilter(new ScheduleFilter(champ.FieldId, ScheduleFilterType.HasValue));
     }
 
     private static ScheduleField? Champ(ScheduleDefinition def, ElementId parametre)
