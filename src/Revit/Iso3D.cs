@@ -286,8 +286,8 @@ internal static class Iso3D
                                             Dictionary<long, Fiche> fiches, Reglages r, List<string> alertes)
     {
         var crees = new List<ElementId>();
-        FamilySymbol id = FamillesIso.Symbole(doc, FamillesIso.Id);
-        if (id == null) return crees;
+        FamilySymbol symbole = FamillesIso.Symbole(doc, FamillesIso.Id);
+        if (symbole == null) return crees;
         var bleu = new OverrideGraphicSettings().SetProjectionLineColor(Couleurs.De(r.CouleurSoudures));
         string Nom(Composant c) =>
             fiches.TryGetValue(c.Id, out Fiche f) && (f.Repere + f.RepereDebit).Length > 0 ? (f.Repere.Length > 0 ? f.Repere : f.RepereDebit) : c.Designation;
@@ -295,7 +295,7 @@ internal static class Iso3D
         {
             try
             {
-                FamilyInstance e = doc.Create.NewFamilyInstance(Xyz(s.Position), id, StructuralType.NonStructural);
+                FamilyInstance e = doc.Create.NewFamilyInstance(Xyz(s.Position), symbole, StructuralType.NonStructural);
                 Composant c = s.A ?? s.B;
                 double d = c == null ? 0 : c.DiametreNominal > 0 ? c.DiametreNominal : c.Connecteurs.FirstOrDefault()?.Diametre ?? 0;
                 Nomenclatures.EcrireSoudure(e, "S" + s.Numero, string.Format(Fr, r.FormatDN, Math.Round(d)),
