@@ -41,8 +41,8 @@ namespace IsoTuyauterie.Ui
             FontFamily = new FontFamily("Segoe UI"); FontSize = 13;
             Background = new SolidColorBrush(Color.FromRgb(245, 246, 248));
 
-            var panne = new StackPanel { Margin = new Thickness(16) };
-            panne.Children.Add(new TextBlock
+            var panneau = new StackPanel { Margin = new Thickness(16) };
+            panneau.Children.Add(new TextBlock
             {
                 Text = intro ?? "Coche les assemblages à mettre en isométrique",
                 FontWeight = FontWeights.SemiBold, Foreground = Bleu, Margin = new Thickness(0, 0, 0, 8)
@@ -61,14 +61,14 @@ namespace IsoTuyauterie.Ui
                 liste.Children.Add(rangee);
                 cases.Add((c, l));
             }
-            panne.Children.Add(new ScrollViewer { Content = liste, MaxHeight = 420, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+            panneau.Children.Add(new ScrollViewer { Content = liste, MaxHeight = 420, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
 
             var selection = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
             void Cocher(System.Func<Ligne, bool> choix) { foreach (var (c, l) in cases) c.IsChecked = choix(l); }
             selection.Children.Add(Bouton("Tout", (s, e) => Cocher(l => true)));
             selection.Children.Add(Bouton("Aucun", (s, e) => Cocher(l => false)));
             selection.Children.Add(Bouton(btPasEncore, (s, e) => Cocher(l => !l.AUneIso)));
-            panne.Children.Add(selection);
+            panneau.Children.Add(selection);
 
             var boutons = new StackPanel
             {
@@ -88,9 +88,9 @@ namespace IsoTuyauterie.Ui
             });
             valider.Background = Bleu; valider.Foreground = Brushes.White; valider.IsDefault = true;
             boutons.Children.Add(valider);
-            panne.Children.Add(boutons);
+            panneau.Children.Add(boutons);
 
-            Content = panne;
+            Content = panneau;
         }
 
         private static Button Bouton(string texte, RoutedEventHandler clic)

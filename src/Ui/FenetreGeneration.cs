@@ -47,19 +47,19 @@ namespace IsoTuyauterie.Ui
             FontFamily = new FontFamily("Segoe UI"); FontSize = 13;
             Background = new SolidColorBrush(Color.FromRgb(245, 246, 248));
 
-            var panne = new StackPanel { Margin = new Thickness(16) };
-            panne.Children.Add(new TextBlock
+            var panneau = new StackPanel { Margin = new Thickness(16) };
+            panneau.Children.Add(new TextBlock
             {
                 Text = nbAssemblages > 1 ? $"{nbAssemblages} assemblages (aperçu pour « {assemblage} »)"
                                          : $"Assemblage « {assemblage} »",
                 FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 6)
             });
 
-            Titre(panne, "Feuille");
+            Titre(panneau, "Feuille");
             _nouvelle = new RadioButton { Content = "Nouvelle feuille", GroupName = "f", Margin = new Thickness(0, 2, 0, 2) };
             _existante = new RadioButton { Content = "Feuille existante", GroupName = "f", Margin = new Thickness(0, 2, 0, 2), IsEnabled = feuilles.Count > 0 };
             _aucune = new RadioButton { Content = "Pas de feuille (je place la vue moi-même)", GroupName = "f", Margin = new Thickness(0, 2, 0, 2) };
-            panne.Children.Add(_nouvelle);
+            panneau.Children.Add(_nouvelle);
 
             var blocNouvelle = new StackPanel { Margin = new Thickness(22, 2, 0, 6) };
             _cartouche = new ComboBox { ItemsSource = cartouches, IsEnabled = cartouches.Count > 0 };
@@ -71,14 +71,14 @@ namespace IsoTuyauterie.Ui
             Ligne(blocNouvelle, "Nom", _nom);
             _apercu = new TextBlock { Foreground = Brushes.DimGray, Margin = new Thickness(0, 4, 0, 0), TextWrapping = TextWrapping.Wrap };
             blocNouvelle.Children.Add(_apercu);
-            panne.Children.Add(blocNouvelle);
+            panneau.Children.Add(blocNouvelle);
 
-            panne.Children.Add(_existante);
+            panneau.Children.Add(_existante);
             _feuille = new ComboBox { ItemsSource = feuilles, Margin = new Thickness(22, 2, 0, 6) };
             _feuille.SelectedIndex = feuilles.Count > 0 ? 0 : -1;
-            panne.Children.Add(_feuille);
+            panneau.Children.Add(_feuille);
 
-            panne.Children.Add(_aucune);
+            panneau.Children.Add(_aucune);
 
             _nomenclatures = new CheckBox
             {
@@ -86,21 +86,21 @@ namespace IsoTuyauterie.Ui
                 IsChecked = r.PlacerNomenclatures,
                 Margin = new Thickness(0, 8, 0, 0)
             };
-            panne.Children.Add(_nomenclatures);
+            panneau.Children.Add(_nomenclatures);
 
-            Titre(panne, "Nomenclatures");
+            Titre(panneau, "Nomenclatures");
             _gabarits = new List<string> { "Aucun" };
             _gabarits.AddRange(gabarits ?? new List<string>());
             _gabaritNom = new ComboBox { ItemsSource = _gabarits, SelectedIndex = System.Math.Max(0, _gabarits.IndexOf(r.GabaritNomenclature ?? "")) };
-            Ligne(panne, "Gabarit nomenclature", _gabaritNom);
+            Ligne(panneau, "Gabarit nomenclature", _gabaritNom);
             _gabaritDebit = new ComboBox { ItemsSource = _gabarits, SelectedIndex = System.Math.Max(0, _gabarits.IndexOf(r.GabaritDebit ?? "")) };
-            Ligne(panne, "Gabarit débit des tubes", _gabaritDebit);
+            Ligne(panneau, "Gabarit débit des tubes", _gabaritDebit);
             _gabaritSoudures = new ComboBox { ItemsSource = _gabarits, SelectedIndex = System.Math.Max(0, _gabarits.IndexOf(r.GabaritSoudures ?? "")) };
-            Ligne(panne, "Gabarit repérage des soudures", _gabaritSoudures);
+            Ligne(panneau, "Gabarit repérage des soudures", _gabaritSoudures);
             if (_gabarits.Count == 1)
-                panne.Children.Add(new TextBlock { Text = "Aucun gabarit de nomenclature dans ce projet.", Foreground = Brushes.DimGray, FontSize = 12 });
+                panneau.Children.Add(new TextBlock { Text = "Aucun gabarit de nomenclature dans ce projet.", Foreground = Brushes.DimGray, FontSize = 12 });
             else
-                panne.Children.Add(new TextBlock
+                panneau.Children.Add(new TextBlock
                 {
                     Text = "Un gabarit qui pilote aussi les champs, filtres ou tri remplace les colonnes ISO ; " +
                            "pour ne reprendre que l'apparence, décoche ces catégories dans le gabarit.",
@@ -132,20 +132,20 @@ namespace IsoTuyauterie.Ui
             // Vue 3D : échelle et orientation.
             if (vue3D)
             {
-                Titre(panne, "Vue 3D");
+                Titre(panneau, "Vue 3D");
                 _echelle = new ComboBox
                 {
                     ItemsSource = _echelles.Select(e => e == 0 ? "Automatique (tient sur un A3)" : $"1:{e}").ToList()
                 };
                 var i = _echelles.IndexOf(r.Echelle3D);
                 _echelle.SelectedIndex = i >= 0 ? i : _echelles.IndexOf(20);
-                Ligne(panne, "Échelle", _echelle);
+                Ligne(panneau, "Échelle", _echelle);
 
                 var orients = new List<string> { "Automatique (le moins de croisements)" };
                 orients.AddRange(Iso.Orientations.Select(o => "Vue " + o));
                 _orientation = new ComboBox { ItemsSource = orients };
                 _orientation.SelectedIndex = r.Orientation + 1;
-                Ligne(panne, "Orientation", _orientation);
+                Ligne(panneau, "Orientation", _orientation);
 
                 // Vue 3D orthogonale de l'ensemble de l'assemblage (de face, etc.)
                 // plutôt que de l'assemblage isolé dans la vue 3D du projet.
@@ -155,7 +155,7 @@ namespace IsoTuyauterie.Ui
                     IsChecked = r.VueAssemblage,
                     Margin = new Thickness(0, 6, 0, 2)
                 };
-                panne.Children.Add(_vueAssemblage);
+                panneau.Children.Add(_vueAssemblage);
 
                 _seconde = new CheckBox
                 {
@@ -163,12 +163,12 @@ namespace IsoTuyauterie.Ui
                     IsChecked = r.SecondeVue,
                     Margin = new Thickness(0, 6, 0, 2)
                 };
-                panne.Children.Add(_seconde);
+                panneau.Children.Add(_seconde);
                 var orients2 = new List<string> { "Opposée à la première" };
                 orients2.AddRange(Iso.Orientations.Select(o => "Vue " + o));
                 _orientation2 = new ComboBox { ItemsSource = orients2 };
                 _orientation2.SelectedIndex = r.OrientationSeconde + 1;
-                var ligne2 = Ligne(panne, "Orientation de la 2e vue", _orientation2);
+                var ligne2 = Ligne(panneau, "Orientation de la 2e vue", _orientation2);
                 void MajSeconde() => ligne2.IsEnabled = _seconde.IsChecked == true;
                 _seconde.Checked += (s, e) => MajSeconde();
                 _seconde.Unchecked += (s, e) => MajSeconde();
@@ -185,9 +185,9 @@ namespace IsoTuyauterie.Ui
             annuler.Click += (s, e) => Close();
             generer.Click += (s, e) => Valider(cartouches);
             boutons.Children.Add(annuler); boutons.Children.Add(generer);
-            panne.Children.Add(boutons);
+            panneau.Children.Add(boutons);
 
-            Content = panne;
+            Content = panneau;
             Maj();
         }
 
