@@ -83,7 +83,7 @@ public class CommandeFeuilles : IExternalCommand
                 intro: "Coche les isos à mettre sur une feuille",
                 stLibelleFaite: "déjà sur une feuille",
                 btPasEncore: "Sans feuille seulement",
-                avecActives: false,
+                avecDesigner: false,
                 libelleValider: "Créer les feuilles");
             try { new System.Windows.Interop.WindowInteropHelper(fen).Owner = data.Application.MainWindowHandle; } catch { }
             fen.ShowDialog();

@@ -77,7 +77,7 @@ public class CommandeMiseAJour : IExternalCommand
                     intro: "Coche les isos à mettre à jour",
                     stLibelleFaite: "à jour",
                     btPasEncore: "Modifiées seulement",
-                    avecActives: false,
+                    avecDesigner: false,
                     libelleValider: "Mettre à jour");
                 try { new System.Windows.Interop.WindowInteropHelper(fen).Owner = data.Application.MainWindowHandle; } catch { }
                 fen.ShowDialog();

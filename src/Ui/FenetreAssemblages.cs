@@ -32,7 +32,7 @@ namespace IsoTuyauterie.Ui
 
         public FenetreAssemblages(IList<Ligne> lignes, bool vue3D = true, bool cocherLesPasEncore = false,
                                   string titre = null, string intro = null, string stLibelleFaite = "iso déjà faite",
-                                  string btPasEncore = "Sans iso seulement", bool avecActives = true,
+                                  string btPasEncore = "Sans iso seulement", bool avecDesigner = true,
                                   string libelleValider = "Générer")
         {
             Title = titre ?? (vue3D ? "Iso 3D — assemblages" : "Iso schématique — assemblages");
@@ -75,7 +75,7 @@ namespace IsoTuyauterie.Ui
                 Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
                 Margin = new Thickness(0, 16, 0, 0)
             };
-            if (avecActives)
+            if (avecDesigner)
                 boutons.Children.Add(Bouton("Désigner dans le modèle…", (s, e) => { Designer = true; Close(); }));
             var annuler = Bouton("Annuler", (s, e) => Close());
             annuler.IsCancel = true;
