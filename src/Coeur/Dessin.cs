@@ -101,7 +101,7 @@ public class Texte(V2 p, string t, double angle = 0)
     public V2 Position = p;
     /// <summary>Le texte affiché.</summary>
     public string Contenu = t;
-    /// <summary>Angle de rotation en degrés (0 = horizontal, 90 = vertical).</summary>
+    /// <summary>Angle de rotation en radians (0 = horizontal, π/2 = vertical).</summary>
     public double Angle = angle;
     /// <summary>Texte encadré.</summary>
     public bool Cadre;
@@ -171,7 +171,7 @@ public class Symbole(string nom, V2 p, double angle, long id = 0)
     public string Nom = nom;
     /// <summary>Position du symbole en 2D local.</summary>
     public V2 Position = p;
-    /// <summary>Angle d'alignement en degrés.</summary>
+    /// <summary>Angle d'alignement en radians.</summary>
     public double Angle = angle;
     /// <summary>Id du composant représenté.</summary>
     public long ComposantId = id;

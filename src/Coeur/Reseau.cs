@@ -40,7 +40,7 @@ namespace IsoTuyauterie.Coeur
 
         /// <summary>
         /// Empreinte du réseau : nom, pièces, et position et branchement de leurs connecteurs,
-        /// arrondie au demi-pied.
+        /// arrondie au demi-millimètre.
         /// </summary>
         public string Signature()
         {
