@@ -29,7 +29,7 @@ namespace IsoTuyauterie
             var uidoc = data.Application.ActiveUIDocument;
             var doc = uidoc.Document;
 
-            // --- 1. Quels assemblages ? Ceux sélectionnés, sinon une fenêtre de choix. ---
+            // --- Quels assemblages ? Ceux sélectionnés, sinon une fenêtre de choix. ---
             var cibles = AssemblagesSelectionnes(uidoc);
             if (cibles.Count == 0)
             {
