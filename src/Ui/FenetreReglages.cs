@@ -70,8 +70,14 @@ public class FenetreReglages : Window
             // recopie champ à champ (mêmes champs publics)
             foreach (var f in typeof(Reglages).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public))
                 f.SetValue(_r, f.GetValue(neuf));
+            try { _r.Enregistrer(); }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "Enregistrement impossible : " + ex.Message, Title,
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             Enregistre = true; // l'iso se régénérera avec les valeurs par défaut
-            _r.Enregistrer();
             Close();
         };
         DockPanel.SetDock(defaut, Dock.Left);
