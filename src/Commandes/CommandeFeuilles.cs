@@ -124,7 +124,7 @@ public class CommandeFeuilles : IExternalCommand
                 ViewSheet? feuille = Feuilles.Placer(doc, groupe.Nom.Replace(" (schématique)", ""),
                     aPlacer, stockes.PlacerNomenclatures ? groupe.Nomenclatures : new(),
                     stockes, feuilleExistanteId, gerees);
-                t.Commit();
+                if (t.Commit() != TransactionStatus.Committed) throw new InvalidOperationException("modifications annulées par Revit.");
                 if (feuille != null)
                 {
                     derniereFeuille = feuille;

@@ -223,7 +223,9 @@ namespace IsoTuyauterie
                                 if (feuille != null) derniereFeuille = feuille;
                             }
                         }
-                        trans.Commit();
+                        // Un gestionnaire d'échecs peut défaire la transaction au Commit sans lever d'exception.
+                        if (trans.Commit() != TransactionStatus.Committed)
+                            throw new InvalidOperationException("modifications annulées par Revit.");
                     }
                     catch (Exception ex)
                     {

@@ -114,7 +114,7 @@ internal static class MiseAJour
             {
                 t.Start();
                 Iso3D.Generer(doc, asm, reglages, v, details, -1, null);
-                t.Commit();
+                if (t.Commit() != TransactionStatus.Committed) throw new InvalidOperationException("modifications annulées par Revit.");
                 resultats.Add(CommandeGenerer.Bilan(v.Name + " (mise à jour)", details));
             }
             catch (Exception e)

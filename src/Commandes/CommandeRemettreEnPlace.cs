@@ -79,11 +79,12 @@ namespace IsoTuyauterie
                 IsoTuyauterie.Revit.Iso3D.MasquerAxesAilleurs(doc);
                 IsoTuyauterie.Revit.Iso3D.CloisonnerAxes(doc);
 
-                tx.Commit();
-                rapports.Add(supprimes > 0
+                bool fait = tx.Commit() == TransactionStatus.Committed;
+                if (!fait) rapports.Add("• Nettoyage annulé par Revit : rien n'a été retiré ni masqué.");
+                else rapports.Add(supprimes > 0
                     ? $"• {supprimes} cote(s) / texte(s) « ISO » égaré(s) retiré(s) de {vues} vue(s)."
                     : "• Aucune cote ni texte « ISO » égaré hors des isos.");
-                rapports.Add("• Axes des isos masqués dans toutes les autres vues (et gabarits).");
+                if (fait) rapports.Add("• Axes des isos masqués dans toutes les autres vues (et gabarits).");
             }
 
             if (isos.Count == 0 && !tout)

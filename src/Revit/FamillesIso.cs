@@ -53,7 +53,7 @@ internal static class FamillesIso
                         t.Start();
                         Category sous = famille.Settings.Categories.NewSubcategory(famille.OwnerFamily.FamilyCategory, nom);
                         if (nom == Axe) Segment(famille, sous);
-                        t.Commit();
+                        if (t.Commit() != TransactionStatus.Committed) throw new InvalidOperationException("modifications annulées par Revit");
                     }
                     Directory.CreateDirectory(Path.GetDirectoryName(chemin));
                     if (File.Exists(chemin)) File.Delete(chemin);
@@ -67,7 +67,7 @@ internal static class FamillesIso
                     if (!doc.LoadFamily(chemin, out Family f) || f == null) throw new InvalidOperationException("chargement refusé");
                     foreach (ElementId id in f.GetFamilySymbolIds())
                         if (doc.GetElement(id) is FamilySymbol s && !s.IsActive) s.Activate();
-                    t.Commit();
+                    if (t.Commit() != TransactionStatus.Committed) throw new InvalidOperationException("chargement annulé par Revit");
                 }
                 gerees.Add($"Famille « {nom} » créée et chargée dans le projet.");
             }
