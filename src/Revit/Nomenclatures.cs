@@ -427,7 +427,10 @@ internal static class Nomenclatures
                     else filtreM = new ScheduleFilter(cible, f.FilterType);
                     def.AddFilter(filtreM);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    alertes.Add($"Gabarit « {nomGabarit} » : filtre sur « {modele.GetField(f.FieldId).ColumnHeading} » non recopié : {ex.Message}");
+                }
             }
             def.IsItemized = modele.IsItemized;
             try
